@@ -12,7 +12,7 @@ namespace SyteVex.Hub;
 /// <summary>Corps reçu par le hub, gardé pour être relu (GET /stand-in/received).</summary>
 public sealed record Recu(string chemin, string? device_id, JsonElement corps, DateTimeOffset recu_a);
 
-public sealed class HubServeur : IAsyncDisposable
+public sealed partial class HubServeur : IAsyncDisposable
 {
     private readonly WebApplication _app;
     // Jeton agent → device id des appareils enrôlés.
