@@ -30,5 +30,7 @@ public sealed record EnrollResponse(
     string device_id,
     string agent_token,
     int heartbeat_interval_sec,
-    int inventory_interval_sec
+    int inventory_interval_sec,
+    string? realtime_url = null,
+    string? realtime_anon_key = null
 );

@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using SyteVex.Inventory;
+using SyteVex.Remote;
 
 namespace SyteVex;
 
@@ -18,7 +20,14 @@ public static class Program
         builder.Services.AddSingleton<ApiClient>();
         builder.Services.AddSingleton<PushLoggerSink>();
         builder.Services.AddSingleton<ILoggerProvider, PushLoggerProvider>();
+        builder.Services.AddSingleton<UpdateChecker>();
+        builder.Services.AddSingleton<RemoteSessionManager>();
+        builder.Services.AddSingleton<ServicesCollector>();
+        builder.Services.AddSingleton<LiveDataCache>();
+        builder.Services.AddSingleton<AuditEventsReader>();
+        builder.Services.AddSingleton<CommandExecutor>();
         builder.Services.AddHostedService<Worker>();
+        builder.Services.AddHostedService<IndicateurSeances>();
         return builder.Build();
     }
 }

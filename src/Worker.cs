@@ -1,6 +1,8 @@
+using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SyteVex.Inventory;
+using SyteVex.Remote;
 
 namespace SyteVex;
 
@@ -13,17 +15,31 @@ public sealed class Worker : BackgroundService
     // Périodes par défaut quand ni la configuration ni l'enrôlement n'en donnent.
     private const int HeartbeatDefautSec = 60;
     private const int InventaireDefautSec = 3600;
+    // Contrôle de version toutes les 6 h.
+    private const int MiseAJourSec = 6 * 3600;
 
     private readonly Config _config;
     private readonly State _state;
     private readonly ApiClient _api;
     private readonly PushLoggerSink _journal;
+    private readonly CommandExecutor _executeur;
+    private readonly RemoteSessionManager _remote;
+    private readonly UpdateChecker _miseAJour;
+    private readonly IHostApplicationLifetime _vie;
     private readonly ILoggerFactory _lf;
     private readonly ILogger<Worker> _log;
     private EnrollResponse? _enrolement;
+    // Réveil anticipé de la boucle de commandes (canal Realtime).
+    private readonly SemaphoreSlim _reveilCommandes = new(0, 1);
+    private AgentRealtimeListener? _realtime;
 
-    public Worker(Config config, State state, ApiClient api, PushLoggerSink journal, ILoggerFactory lf)
+    public Worker(Config config, State state, ApiClient api, PushLoggerSink journal, CommandExecutor executeur,
+        RemoteSessionManager remote, UpdateChecker miseAJour, IHostApplicationLifetime vie, ILoggerFactory lf)
     {
+        _miseAJour = miseAJour;
+        _vie = vie;
+        _executeur = executeur;
+        _remote = remote;
         _config = config;
         _state = state;
         _api = api;
@@ -40,12 +56,33 @@ public sealed class Worker : BackgroundService
         if (OperatingSystem.IsWindows()) RegistryPaths.MigrateLegacyIfNeeded();
         _journal.Start();
         _log.LogInformation("Agent {Version} démarré, serveur {Url}", _api.AgentVersion, _config.ServerUrl);
+        CapaciteVideo.Sonder(_log);
+
+        // Un échange de mise à jour resté inachevé est repris : l'agent s'arrête pour laisser
+        // le script remplacer son binaire.
+        _miseAJour.NettoyerScriptsEchange();
+        if (await _miseAJour.ResumePendingUpdateIfAnyAsync(ct))
+        {
+            _vie.StopApplication();
+            return;
+        }
 
         while (!_state.IsEnrolled && !await EnrolerAsync(ct))
             await Task.Delay(TimeSpan.FromSeconds(HeartbeatSec), ct);
 
-        await Task.WhenAll(
-            PeriodiquementAsync("heartbeat", () => HeartbeatSec, BattreAsync, ct));
+        if (_realtime is null) DemarrerRealtime();
+        try
+        {
+            await Task.WhenAll(
+                PeriodiquementAsync("heartbeat", () => HeartbeatSec, BattreAsync, ct),
+                PeriodiquementAsync("mise à jour", () => MiseAJourSec, VerifierMiseAJourAsync, ct),
+                BoucleCommandesAsync(ct));
+        }
+        finally
+        {
+            _realtime?.Dispose();
+            await _remote.StopAsync();
+        }
     }
 
     /// <summary>Exécute la tâche, puis attend sa période ; une erreur est journalisée sans arrêter la boucle.</summary>
@@ -77,7 +114,24 @@ public sealed class Worker : BackgroundService
         _state.Save(rep.device_id, rep.agent_token);
         _enrolement = rep;
         _log.LogInformation("Enrôlé : device {DeviceId}", rep.device_id);
+        if (rep.realtime_url is not null && rep.realtime_anon_key is not null
+            && _state.SetRealtime(rep.realtime_url, rep.realtime_anon_key))
+            _log.LogInformation("Cible du canal de réveil : {Url}", _state.CibleReveil!.Url);
+        // Un nouvel enrôlement relance l'écoute contre l'identité fraîche.
+        if (_realtime is not null) DemarrerRealtime();
         return true;
+    }
+
+    /// <summary>(Re)démarre l'écoute du canal de réveil : un « wake » relève aussitôt les commandes.</summary>
+    private void DemarrerRealtime()
+    {
+        try { _realtime?.Dispose(); } catch { }
+        _realtime = new AgentRealtimeListener(_state, _lf.CreateLogger<AgentRealtimeListener>());
+        _realtime.WakeReceived += () =>
+        {
+            try { _reveilCommandes.Release(); } catch (SemaphoreFullException) { }
+        };
+        _realtime.Start();
     }
 
     /// <summary>
@@ -106,5 +160,57 @@ public sealed class Worker : BackgroundService
             return;
         }
         if (lot is not null) _journal.Confirmer();
+    }
+
+    private async Task VerifierMiseAJourAsync(CancellationToken ct)
+    {
+        // Script d'échange lancé : l'agent se termine pour libérer son binaire.
+        if (await _miseAJour.CheckAndUpdateAsync(ct)) _vie.StopApplication();
+    }
+
+    /// <summary>Commandes relevées à chaque période de heartbeat, ou aussitôt sur réveil.</summary>
+    private async Task BoucleCommandesAsync(CancellationToken ct)
+    {
+        var listenerEnPause = false;
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                await TraiterCommandesAsync(ct);
+                // Pendant une session à distance, le canal de réveil est en pause.
+                var actif = _remote.IsActive;
+                if (actif != listenerEnPause)
+                {
+                    if (actif) _realtime?.Pause(); else _realtime?.Resume();
+                    listenerEnPause = actif;
+                }
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
+            catch (Exception ex) { _log.LogWarning(ex, "Boucle de commandes"); }
+            try { await _reveilCommandes.WaitAsync(TimeSpan.FromSeconds(HeartbeatSec), ct); }
+            catch (OperationCanceledException) { return; }
+        }
+    }
+
+    private async Task TraiterCommandesAsync(CancellationToken ct)
+    {
+        var resp = await _api.FetchCommandsAsync(ct);
+        if (resp?.TryGetProperty("commands", out var commandes) != true || commandes.ValueKind != JsonValueKind.Array)
+            return;
+        foreach (var c in commandes.EnumerateArray())
+        {
+            var id = c.TryGetProperty("id", out var i) ? i.GetString() : null;
+            // Sans id, aucun résultat ne peut être rendu : la commande est ignorée.
+            if (string.IsNullOrEmpty(id)) continue;
+            var r = await _executeur.ExecuteAsync(c, ct);
+            await _api.CommandResultAsync(id, new
+            {
+                success = r.Success,
+                exit_code = r.ExitCode,
+                output = r.Output,
+                error = r.Error,
+                started_at = r.StartedAt,
+            }, ct);
+        }
     }
 }

@@ -229,13 +229,13 @@ public sealed class IndicateurSeances : BackgroundService
                 hote.SurArret = h => ArretUtilisateurAsync(h.SessionWindows, "indicateur", h);
 
                 var issue = await hote.TrySpawnAsync(ct);
-                if (issue != SessionIndicatorHost.Issue.Forme)
+                if (issue != SessionIndicatorHost.Issue.FenetreAffichee)
                 {
                     await hote.DisposeAsync();
                     // Backoff différencié : un tray absent ou périmé ne se répare pas en 30 s.
-                    _prochainEssai[sid] = DateTimeOffset.UtcNow.Add(issue is SessionIndicatorHost.Issue.TrayNonMisAJour or SessionIndicatorHost.Issue.AucunTrayDansLaSession
+                    _prochainEssai[sid] = DateTimeOffset.UtcNow.Add(issue is SessionIndicatorHost.Issue.TrayTropVieux or SessionIndicatorHost.Issue.TrayAbsent
                         ? TimeSpan.FromMinutes(10) : TimeSpan.FromSeconds(30));
-                    if (issue is SessionIndicatorHost.Issue.TrayNonMisAJour or SessionIndicatorHost.Issue.AucunTrayDansLaSession)
+                    if (issue is SessionIndicatorHost.Issue.TrayTropVieux or SessionIndicatorHost.Issue.TrayAbsent)
                     {
                         // Dit une fois par exécution.
                         if (!_trayVieuxDejaDit)

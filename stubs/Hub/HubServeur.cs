@@ -31,7 +31,11 @@ public sealed partial class HubServeur : IAsyncDisposable
         JetonEnrolement = jetonEnrolement;
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.UseUrls(url);
+        // Une seconde adresse en https sur loopback porte le canal Realtime, si un certificat est posé.
+        var certificat = Certificat();
+        builder.WebHost.UseKestrelHttpsConfiguration();
+        builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = certificat));
+        builder.WebHost.UseUrls(certificat is null ? new[] { url } : new[] { url, "https://127.0.0.1:0" });
         _app = builder.Build();
         Routes(_app);
     }
@@ -41,7 +45,9 @@ public sealed partial class HubServeur : IAsyncDisposable
     {
         var hub = new HubServeur(jetonEnrolement, url);
         await hub._app.StartAsync();
-        hub.Url = hub._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var adresses = hub._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses;
+        hub.Url = adresses.First(a => a.StartsWith("http:"));
+        hub.UrlTls = adresses.FirstOrDefault(a => a.StartsWith("https:")) ?? "";
         return hub;
     }
 
@@ -94,6 +100,8 @@ public sealed partial class HubServeur : IAsyncDisposable
                 agent_token = NouveauJeton(deviceId),
                 heartbeat_interval_sec = HeartbeatIntervalSec,
                 inventory_interval_sec = InventoryIntervalSec,
+                realtime_url = CibleReveilForcee ?? UrlTls,
+                realtime_anon_key = CleAnon,
             });
         });
 
@@ -116,6 +124,11 @@ public sealed partial class HubServeur : IAsyncDisposable
             Garder(chemin, id, corps);
             return Results.Json(new { ok = true });
         });
+
+        RoutesCommandes(app);
+        RoutesVersion(app);
+        RoutesSeances(app);
+        RoutesRealtime(app);
 
         // ── Contrôles du stand-in (tests, démonstration) ──
         app.MapGet("/stand-in/received", (string? chemin) =>

@@ -4,6 +4,8 @@ namespace SIPSorcery.Net;
 public sealed class RTCIceServer
 {
     public string? urls { get; set; }
+    public string? username { get; set; }
+    public string? credential { get; set; }
 }
 
 public sealed class RTCConfiguration
