@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using SyteVex.Hub;
@@ -16,6 +19,11 @@ public sealed class AgentLance : IAsyncDisposable
 
     public static async Task<AgentLance> DemarrerAsync(Dictionary<string, string>? variables = null, Action<HubServeur>? preparer = null)
     {
+        // L'agent balaie les sous-réseaux de ses interfaces : il ne tourne que dans le réseau de test.
+        if (NetworkInterface.GetAllNetworkInterfaces().SelectMany(i => i.GetIPProperties().UnicastAddresses)
+            .Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address)
+                && !a.Address.ToString().StartsWith("10.77.0.")))
+            throw new InvalidOperationException("Tests à lancer dans l'espace réseau de test : ip netns exec sytevex-agent (stubs/reseau-test.sh up)");
         var a = new AgentLance { Hub = await HubServeur.DemarrerAsync("jeton-test") };
         preparer?.Invoke(a.Hub);
         var env = new Dictionary<string, string>
