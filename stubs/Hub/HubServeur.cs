@@ -129,6 +129,7 @@ public sealed partial class HubServeur : IAsyncDisposable
         RoutesVersion(app);
         RoutesSeances(app);
         RoutesRealtime(app);
+        RoutesQuickSupport(app);
 
         // ── Contrôles du stand-in (tests, démonstration) ──
         app.MapGet("/stand-in/received", (string? chemin) =>
