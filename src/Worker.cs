@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SyteVex.Inventory;
@@ -13,6 +14,10 @@ public sealed class Worker : BackgroundService
     // Périodes par défaut quand ni la configuration ni l'enrôlement n'en donnent.
     private const int HeartbeatDefautSec = 60;
     private const int InventaireDefautSec = 3600;
+    private const int MetriquesDefautSec = 300;
+
+    // Le serveur nomme en snake_case les champs des configurations qu'il envoie (controller_url, api_key...).
+    private static readonly JsonSerializerOptions OptionsServeur = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private readonly Config _config;
     private readonly State _state;
@@ -21,6 +26,12 @@ public sealed class Worker : BackgroundService
     private readonly ILoggerFactory _lf;
     private readonly ILogger<Worker> _log;
     private EnrollResponse? _enrolement;
+    // Un seul moniteur pour la vie de l'agent : il garde l'état des supports d'un passage à l'autre.
+    private readonly UsbActivityMonitor _usb;
+    // Dernières configurations UniFi / Veeam reçues du serveur (null tant qu'il n'en a pas envoyé).
+    private UnifiLocalCollector.UnifiConfig? _unifi;
+    private VeeamLocalCollector.VeeamConfig? _veeam;
+    private Task _deploiement = Task.CompletedTask;
 
     public Worker(Config config, State state, ApiClient api, PushLoggerSink journal, ILoggerFactory lf)
     {
@@ -30,10 +41,12 @@ public sealed class Worker : BackgroundService
         _journal = journal;
         _lf = lf;
         _log = lf.CreateLogger<Worker>();
+        _usb = new UsbActivityMonitor(lf.CreateLogger<UsbActivityMonitor>());
     }
 
     private int HeartbeatSec => _config.HeartbeatSec ?? _enrolement?.heartbeat_interval_sec ?? HeartbeatDefautSec;
     private int InventaireSec => _config.InventorySec ?? _enrolement?.inventory_interval_sec ?? InventaireDefautSec;
+    private int MetriquesSec => _config.MetricsSec ?? MetriquesDefautSec;
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
@@ -44,8 +57,14 @@ public sealed class Worker : BackgroundService
         while (!_state.IsEnrolled && !await EnrolerAsync(ct))
             await Task.Delay(TimeSpan.FromSeconds(HeartbeatSec), ct);
 
+        // USB, UniFi et Veeam suivent la période des métriques.
         await Task.WhenAll(
-            PeriodiquementAsync("heartbeat", () => HeartbeatSec, BattreAsync, ct));
+            PeriodiquementAsync("heartbeat", () => HeartbeatSec, BattreAsync, ct),
+            PeriodiquementAsync("inventaire", () => InventaireSec, InventaireAsync, ct),
+            PeriodiquementAsync("métriques", () => MetriquesSec, MetriquesAsync, ct),
+            PeriodiquementAsync("usb", () => MetriquesSec, UsbAsync, ct),
+            PeriodiquementAsync("unifi", () => MetriquesSec, UnifiAsync, ct),
+            PeriodiquementAsync("veeam", () => MetriquesSec, VeeamAsync, ct));
     }
 
     /// <summary>Exécute la tâche, puis attend sa période ; une erreur est journalisée sans arrêter la boucle.</summary>
@@ -106,5 +125,88 @@ public sealed class Worker : BackgroundService
             return;
         }
         if (lot is not null) _journal.Confirmer();
+        TraiterReponse(reponse.Value, ct);
+    }
+
+    /// <summary>
+    /// Réponse du heartbeat : configurations UniFi / Veeam gardées quand le serveur en envoie,
+    /// paquets à déployer lancés à part (une installation peut durer) — un déploiement à la fois.
+    /// </summary>
+    private void TraiterReponse(JsonElement rep, CancellationToken ct)
+    {
+        if (rep.ValueKind != JsonValueKind.Object) return;
+        if (rep.TryGetProperty("unifi", out var u) && u.ValueKind == JsonValueKind.Object)
+            _unifi = u.Deserialize<UnifiLocalCollector.UnifiConfig>(OptionsServeur);
+        if (rep.TryGetProperty("veeam", out var v) && v.ValueKind == JsonValueKind.Object)
+            _veeam = v.Deserialize<VeeamLocalCollector.VeeamConfig>(OptionsServeur);
+        if (rep.TryGetProperty("packages", out var p) && p.ValueKind == JsonValueKind.Array && p.GetArrayLength() > 0
+            && _deploiement.IsCompleted)
+            _deploiement = DeployerAsync(p.Deserialize<List<PackageDeployer.Paquet>>()!, ct);
+    }
+
+    private async Task DeployerAsync(List<PackageDeployer.Paquet> paquets, CancellationToken ct)
+    {
+        try
+        {
+            var resultats = await new PackageDeployer(_lf.CreateLogger<PackageDeployer>()).AppliquerAsync(paquets, ct);
+            await _api.PackageResultAsync(new { results = resultats }, ct);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (Exception ex) { _log.LogWarning(ex, "Déploiement des paquets en échec"); }
+    }
+
+    /// <summary>Inventaire complet : le résultat de chaque collecteur sous sa clé.</summary>
+    private async Task InventaireAsync(CancellationToken ct)
+    {
+        var inventaire = new Dictionary<string, object?>
+        {
+            ["os"] = new OsCollector(_lf.CreateLogger<OsCollector>()).Collect(),
+            ["hardware"] = new HardwareCollector(_lf.CreateLogger<HardwareCollector>()).Collect(),
+            ["software"] = new SoftwareCollector(_lf.CreateLogger<SoftwareCollector>()).Collect(),
+            ["storage"] = new StorageCollector(_lf.CreateLogger<StorageCollector>()).Collect(),
+            ["patches"] = new PatchCollector(_lf.CreateLogger<PatchCollector>()).Collect(),
+            ["services"] = new ServicesCollector(_lf.CreateLogger<ServicesCollector>()).Collect(),
+            ["security"] = new SecurityPostureCollector(_lf.CreateLogger<SecurityPostureCollector>()).Collect(),
+            ["battery"] = new BatteryHealthCollector(_lf.CreateLogger<BatteryHealthCollector>()).Collect(),
+            ["disk_health"] = new DiskHealthCollector(_lf.CreateLogger<DiskHealthCollector>()).Collect(),
+            ["memory_modules"] = new MemoryModulesCollector(_lf.CreateLogger<MemoryModulesCollector>()).Collect(),
+            ["thermal"] = new ThermalCollector(_lf.CreateLogger<ThermalCollector>()).Collect(),
+            ["sessions"] = await new SessionsCollector(_lf.CreateLogger<SessionsCollector>()).CollectAsync(ct),
+            ["processes"] = new ProcessesCollector(_lf.CreateLogger<ProcessesCollector>()).Collect(),
+            ["remote_access"] = new RemoteAccessCollector(_lf.CreateLogger<RemoteAccessCollector>()).Collect(),
+            ["audit_policy"] = await new AuditPolicyCollector(_lf.CreateLogger<AuditPolicyCollector>()).CollectAsync(ct),
+        };
+        await _api.InventoryAsync(inventaire, ct);
+    }
+
+    /// <summary>Métriques : processus les plus gourmands et température.</summary>
+    private async Task MetriquesAsync(CancellationToken ct)
+    {
+        var metriques = new Dictionary<string, object?>
+        {
+            ["processes"] = new ProcessesCollector(_lf.CreateLogger<ProcessesCollector>()).Collect(),
+            ["thermal"] = new ThermalCollector(_lf.CreateLogger<ThermalCollector>()).Collect(),
+        };
+        await _api.MetricsAsync(metriques, ct);
+    }
+
+    private async Task UsbAsync(CancellationToken ct)
+    {
+        var evenements = _usb.Poll();
+        if (evenements.Count > 0) await _api.UsbEventsAsync(new { events = evenements }, ct);
+    }
+
+    private async Task UnifiAsync(CancellationToken ct)
+    {
+        if (_unifi is null) return;
+        var res = await new UnifiLocalCollector(_lf.CreateLogger<UnifiLocalCollector>()).PollAsync(_unifi, ct);
+        await _api.UnifiLocalAsync(res, ct);
+    }
+
+    private async Task VeeamAsync(CancellationToken ct)
+    {
+        if (_veeam is null) return;
+        var res = await new VeeamLocalCollector(_lf.CreateLogger<VeeamLocalCollector>()).PollAsync(_veeam, ct);
+        await _api.VeeamLocalAsync(res, ct);
     }
 }

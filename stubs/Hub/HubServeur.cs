@@ -117,6 +117,8 @@ public sealed partial class HubServeur : IAsyncDisposable
             return Results.Json(new { ok = true });
         });
 
+        RoutesUnifiVeeam(app);
+
         // ── Contrôles du stand-in (tests, démonstration) ──
         app.MapGet("/stand-in/received", (string? chemin) =>
             Results.Json(chemin is null ? Recus.ToList() : RecusSur(chemin)));
