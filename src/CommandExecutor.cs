@@ -137,18 +137,16 @@ public sealed class CommandExecutor
 
     // ── UniFi et Veeam (configuration fournie avec la commande) ──
 
-    internal static UnifiLocalCollector.UnifiConfig? LireUnifi(JsonElement c)
-        => c.ValueKind != JsonValueKind.Object ? null : new UnifiLocalCollector.UnifiConfig(
-            Texte(c, "controller_url") ?? "", Texte(c, "mode") ?? "api_key", Texte(c, "site") ?? "default",
-            Booleen(c, "verify_tls"), Texte(c, "api_key") ?? "", Texte(c, "username"), Texte(c, "password"));
+    // Le serveur nomme en snake_case les champs des configurations qu'il envoie (controller_url, api_key...).
+    internal static readonly JsonSerializerOptions OptionsServeur = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
-    internal static VeeamLocalCollector.VeeamConfig? LireVeeam(JsonElement c)
-        => c.ValueKind != JsonValueKind.Object ? null : new VeeamLocalCollector.VeeamConfig(
-            Texte(c, "base_url") ?? "", Texte(c, "api_key") ?? "", Booleen(c, "verify_tls"), Texte(c, "write_api_key"));
+    private static T? Config<T>(JsonElement p, string nom) where T : class
+        => p.ValueKind == JsonValueKind.Object && p.TryGetProperty(nom, out var c) && c.ValueKind == JsonValueKind.Object
+            ? c.Deserialize<T>(OptionsServeur) : null;
 
     private async Task<(bool, string?, string?)> UnifiAsync(JsonElement p, CancellationToken ct)
     {
-        var cfg = LireUnifi(p.TryGetProperty("unifi", out var c) ? c : default);
+        var cfg = Config<UnifiLocalCollector.UnifiConfig>(p, "unifi");
         var action = Texte(p, "action");
         if (cfg is null || string.IsNullOrWhiteSpace(action)) return Echec("unifi et action requis");
         var args = p.TryGetProperty("args", out var a) && a.ValueKind == JsonValueKind.Object
@@ -159,7 +157,7 @@ public sealed class CommandExecutor
 
     private async Task<(bool, string?, string?)> VeeamAsync(JsonElement p, bool fetch, CancellationToken ct)
     {
-        var cfg = LireVeeam(p.TryGetProperty("veeam", out var c) ? c : default);
+        var cfg = Config<VeeamLocalCollector.VeeamConfig>(p, "veeam");
         if (cfg is null) return Echec("veeam requis");
         var r = fetch
             ? await _veeam.FetchAsync(cfg, Texte(p, "what"), Texte(p, "pattern"), ct, Texte(p, "path"), Texte(p, "body"))

@@ -17,6 +17,7 @@ public sealed class Worker : BackgroundService
     private const int InventaireDefautSec = 3600;
     // Contrôle de version toutes les 6 h.
     private const int MiseAJourSec = 6 * 3600;
+    private const int MetriquesDefautSec = 300;
 
     private readonly Config _config;
     private readonly State _state;
@@ -32,6 +33,12 @@ public sealed class Worker : BackgroundService
     // Réveil anticipé de la boucle de commandes (canal Realtime).
     private readonly SemaphoreSlim _reveilCommandes = new(0, 1);
     private AgentRealtimeListener? _realtime;
+    // Un seul moniteur pour la vie de l'agent : il garde l'état des supports d'un passage à l'autre.
+    private readonly UsbActivityMonitor _usb;
+    // Dernières configurations UniFi / Veeam reçues du serveur (null tant qu'il n'en a pas envoyé).
+    private UnifiLocalCollector.UnifiConfig? _unifi;
+    private VeeamLocalCollector.VeeamConfig? _veeam;
+    private Task _deploiement = Task.CompletedTask;
 
     public Worker(Config config, State state, ApiClient api, PushLoggerSink journal, CommandExecutor executeur,
         RemoteSessionManager remote, UpdateChecker miseAJour, IHostApplicationLifetime vie, ILoggerFactory lf)
@@ -46,10 +53,12 @@ public sealed class Worker : BackgroundService
         _journal = journal;
         _lf = lf;
         _log = lf.CreateLogger<Worker>();
+        _usb = new UsbActivityMonitor(lf.CreateLogger<UsbActivityMonitor>());
     }
 
     private int HeartbeatSec => _config.HeartbeatSec ?? _enrolement?.heartbeat_interval_sec ?? HeartbeatDefautSec;
     private int InventaireSec => _config.InventorySec ?? _enrolement?.inventory_interval_sec ?? InventaireDefautSec;
+    private int MetriquesSec => _config.MetricsSec ?? MetriquesDefautSec;
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
@@ -73,9 +82,15 @@ public sealed class Worker : BackgroundService
         if (_realtime is null) DemarrerRealtime();
         try
         {
+            // USB, UniFi et Veeam suivent la période des métriques.
             await Task.WhenAll(
                 PeriodiquementAsync("heartbeat", () => HeartbeatSec, BattreAsync, ct),
                 PeriodiquementAsync("mise à jour", () => MiseAJourSec, VerifierMiseAJourAsync, ct),
+                PeriodiquementAsync("inventaire", () => InventaireSec, InventaireAsync, ct),
+                PeriodiquementAsync("métriques", () => MetriquesSec, MetriquesAsync, ct),
+                PeriodiquementAsync("usb", () => MetriquesSec, UsbAsync, ct),
+                PeriodiquementAsync("unifi", () => MetriquesSec, UnifiAsync, ct),
+                PeriodiquementAsync("veeam", () => MetriquesSec, VeeamAsync, ct),
                 BoucleCommandesAsync(ct));
         }
         finally
@@ -160,6 +175,89 @@ public sealed class Worker : BackgroundService
             return;
         }
         if (lot is not null) _journal.Confirmer();
+        TraiterReponse(reponse.Value, ct);
+    }
+
+    /// <summary>
+    /// Réponse du heartbeat : configurations UniFi / Veeam gardées quand le serveur en envoie,
+    /// paquets à déployer lancés à part (une installation peut durer) — un déploiement à la fois.
+    /// </summary>
+    private void TraiterReponse(JsonElement rep, CancellationToken ct)
+    {
+        if (rep.ValueKind != JsonValueKind.Object) return;
+        if (rep.TryGetProperty("unifi", out var u) && u.ValueKind == JsonValueKind.Object)
+            _unifi = u.Deserialize<UnifiLocalCollector.UnifiConfig>(CommandExecutor.OptionsServeur);
+        if (rep.TryGetProperty("veeam", out var v) && v.ValueKind == JsonValueKind.Object)
+            _veeam = v.Deserialize<VeeamLocalCollector.VeeamConfig>(CommandExecutor.OptionsServeur);
+        if (rep.TryGetProperty("packages", out var p) && p.ValueKind == JsonValueKind.Array && p.GetArrayLength() > 0
+            && _deploiement.IsCompleted)
+            _deploiement = DeployerAsync(p.Deserialize<List<PackageDeployer.Paquet>>()!, ct);
+    }
+
+    private async Task DeployerAsync(List<PackageDeployer.Paquet> paquets, CancellationToken ct)
+    {
+        try
+        {
+            var resultats = await new PackageDeployer(_lf.CreateLogger<PackageDeployer>()).AppliquerAsync(paquets, ct);
+            await _api.PackageResultAsync(new { results = resultats }, ct);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (Exception ex) { _log.LogWarning(ex, "Déploiement des paquets en échec"); }
+    }
+
+    /// <summary>Inventaire complet : le résultat de chaque collecteur sous sa clé.</summary>
+    private async Task InventaireAsync(CancellationToken ct)
+    {
+        var inventaire = new Dictionary<string, object?>
+        {
+            ["os"] = new OsCollector(_lf.CreateLogger<OsCollector>()).Collect(),
+            ["hardware"] = new HardwareCollector(_lf.CreateLogger<HardwareCollector>()).Collect(),
+            ["software"] = new SoftwareCollector(_lf.CreateLogger<SoftwareCollector>()).Collect(),
+            ["storage"] = new StorageCollector(_lf.CreateLogger<StorageCollector>()).Collect(),
+            ["patches"] = new PatchCollector(_lf.CreateLogger<PatchCollector>()).Collect(),
+            ["services"] = new ServicesCollector(_lf.CreateLogger<ServicesCollector>()).Collect(),
+            ["security"] = new SecurityPostureCollector(_lf.CreateLogger<SecurityPostureCollector>()).Collect(),
+            ["battery"] = new BatteryHealthCollector(_lf.CreateLogger<BatteryHealthCollector>()).Collect(),
+            ["disk_health"] = new DiskHealthCollector(_lf.CreateLogger<DiskHealthCollector>()).Collect(),
+            ["memory_modules"] = new MemoryModulesCollector(_lf.CreateLogger<MemoryModulesCollector>()).Collect(),
+            ["thermal"] = new ThermalCollector(_lf.CreateLogger<ThermalCollector>()).Collect(),
+            ["sessions"] = await new SessionsCollector(_lf.CreateLogger<SessionsCollector>()).CollectAsync(ct),
+            ["processes"] = new ProcessesCollector(_lf.CreateLogger<ProcessesCollector>()).Collect(),
+            ["remote_access"] = new RemoteAccessCollector(_lf.CreateLogger<RemoteAccessCollector>()).Collect(),
+            ["audit_policy"] = await new AuditPolicyCollector(_lf.CreateLogger<AuditPolicyCollector>()).CollectAsync(ct),
+        };
+        await _api.InventoryAsync(inventaire, ct);
+    }
+
+    /// <summary>Métriques : processus les plus gourmands et température.</summary>
+    private async Task MetriquesAsync(CancellationToken ct)
+    {
+        var metriques = new Dictionary<string, object?>
+        {
+            ["processes"] = new ProcessesCollector(_lf.CreateLogger<ProcessesCollector>()).Collect(),
+            ["thermal"] = new ThermalCollector(_lf.CreateLogger<ThermalCollector>()).Collect(),
+        };
+        await _api.MetricsAsync(metriques, ct);
+    }
+
+    private async Task UsbAsync(CancellationToken ct)
+    {
+        var evenements = _usb.Poll();
+        if (evenements.Count > 0) await _api.UsbEventsAsync(new { events = evenements }, ct);
+    }
+
+    private async Task UnifiAsync(CancellationToken ct)
+    {
+        if (_unifi is null) return;
+        var res = await new UnifiLocalCollector(_lf.CreateLogger<UnifiLocalCollector>()).PollAsync(_unifi, ct);
+        await _api.UnifiLocalAsync(res, ct);
+    }
+
+    private async Task VeeamAsync(CancellationToken ct)
+    {
+        if (_veeam is null) return;
+        var res = await new VeeamLocalCollector(_lf.CreateLogger<VeeamLocalCollector>()).PollAsync(_veeam, ct);
+        await _api.VeeamLocalAsync(res, ct);
     }
 
     private async Task VerifierMiseAJourAsync(CancellationToken ct)

@@ -130,6 +130,7 @@ public sealed partial class HubServeur : IAsyncDisposable
         RoutesSeances(app);
         RoutesRealtime(app);
         RoutesQuickSupport(app);
+        RoutesUnifiVeeam(app);
 
         // ── Contrôles du stand-in (tests, démonstration) ──
         app.MapGet("/stand-in/received", (string? chemin) =>

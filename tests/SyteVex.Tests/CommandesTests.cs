@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
+using SyteVex.Hub;
 using SyteVex.Remote;
 
 namespace SyteVex.Tests;
@@ -100,5 +101,21 @@ public class CommandesTests
         var consent = await a.AttendreAsync("remote-sessions/s2/consent", c => c.GetProperty("status").GetString() != "pending");
         Assert.Equal("error", consent.GetProperty("status").GetString());
         Assert.False(a.Hote.Services.GetRequiredService<RemoteSessionManager>().IsActive);
+    }
+
+    [Fact]
+    public async Task Actions_UniFi_et_Veeam_dont_une_refusee_par_la_console()
+    {
+        await using var a = await AgentLance.DemarrerAsync();
+        var dev = await DeviceAsync(a);
+        var unifi = new { controller_url = a.Hub.Url + "/unifi", mode = "legacy", username = HubServeur.UnifiUtilisateur, password = HubServeur.UnifiMotDePasse };
+        var reseaux = await ExecuterAsync(a, dev, "unifi_action", new { unifi, action = "list_networks" });
+        Assert.True(reseaux.GetProperty("success").GetBoolean(), reseaux.GetProperty("error").GetString());
+
+        // Job inconnu de la console : refusé, l'erreur remonte telle que la console la donne.
+        var veeam = new { base_url = a.Hub.Url + "/veeam", api_key = HubServeur.VeeamCle };
+        var refus = await ExecuterAsync(a, dev, "veeam_action", new { veeam, job_uid = "inconnu", action = "start" });
+        Assert.False(refus.GetProperty("success").GetBoolean());
+        Assert.StartsWith("HTTP 404 sur /jobs/{uid}/start", refus.GetProperty("error").GetString());
     }
 }
