@@ -1,4 +1,8 @@
+using System.Buffers.Binary;
+using System.Diagnostics;
+using System.Net;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SyteVex.Inventory;
@@ -15,8 +19,13 @@ public sealed class Worker : BackgroundService
     // Périodes par défaut quand ni la configuration ni l'enrôlement n'en donnent.
     private const int HeartbeatDefautSec = 60;
     private const int InventaireDefautSec = 3600;
+    private const int MetriquesDefautSec = 300;
+    private const int CartographieDefautSec = 900;
     // Contrôle de version toutes les 6 h.
     private const int MiseAJourSec = 6 * 3600;
+
+    // Le serveur nomme en snake_case les champs des configurations qu'il envoie (auth_pass, budget_ms...).
+    private static readonly JsonSerializerOptions OptionsServeur = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private readonly Config _config;
     private readonly State _state;
@@ -32,6 +41,12 @@ public sealed class Worker : BackgroundService
     // Réveil anticipé de la boucle de commandes (canal Realtime).
     private readonly SemaphoreSlim _reveilCommandes = new(0, 1);
     private AgentRealtimeListener? _realtime;
+    // Un seul collecteur SNMP pour la vie de l'agent : il garde ses mémoires par hôte d'un cycle à l'autre.
+    private readonly SnmpDeviceCollector _snmp;
+    // Dernière configuration SNMP reçue du serveur (null tant qu'il n'en a pas envoyé).
+    private SnmpDeviceCollector.SnmpCollectorConfig? _configSnmp;
+    // Noms des voisins de la cartographie, résolus en arrière-plan d'un cycle à l'autre.
+    private readonly NomsVoisins _noms = new();
 
     public Worker(Config config, State state, ApiClient api, PushLoggerSink journal, CommandExecutor executeur,
         RemoteSessionManager remote, UpdateChecker miseAJour, IHostApplicationLifetime vie, ILoggerFactory lf)
@@ -46,10 +61,13 @@ public sealed class Worker : BackgroundService
         _journal = journal;
         _lf = lf;
         _log = lf.CreateLogger<Worker>();
+        _snmp = new SnmpDeviceCollector(lf.CreateLogger<SnmpDeviceCollector>());
     }
 
     private int HeartbeatSec => _config.HeartbeatSec ?? _enrolement?.heartbeat_interval_sec ?? HeartbeatDefautSec;
     private int InventaireSec => _config.InventorySec ?? _enrolement?.inventory_interval_sec ?? InventaireDefautSec;
+    private int MetriquesSec => _config.MetricsSec ?? MetriquesDefautSec;
+    private int CartographieSec => _config.NetworkSec ?? CartographieDefautSec;
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
@@ -76,6 +94,10 @@ public sealed class Worker : BackgroundService
             await Task.WhenAll(
                 PeriodiquementAsync("heartbeat", () => HeartbeatSec, BattreAsync, ct),
                 PeriodiquementAsync("mise à jour", () => MiseAJourSec, VerifierMiseAJourAsync, ct),
+                PeriodiquementAsync("imprimantes", () => InventaireSec, ImprimantesAsync, ct),
+                PeriodiquementAsync("métriques", () => MetriquesSec, MetriquesAsync, ct),
+                PeriodiquementAsync("snmp", () => MetriquesSec, AppareilsSnmpAsync, ct),
+                PeriodiquementAsync("cartographie", () => CartographieSec, CartographieAsync, ct),
                 BoucleCommandesAsync(ct));
         }
         finally
@@ -160,6 +182,76 @@ public sealed class Worker : BackgroundService
             return;
         }
         if (lot is not null) _journal.Confirmer();
+        RetenirConfigSnmp(reponse.Value);
+    }
+
+    /// <summary>Configuration SNMP de la réponse (cibles, secrets, délais), gardée jusqu'à la suivante.</summary>
+    private void RetenirConfigSnmp(JsonElement rep)
+    {
+        if (rep.ValueKind == JsonValueKind.Object && rep.TryGetProperty("snmp", out var s) && s.ValueKind == JsonValueKind.Object)
+            _configSnmp = s.Deserialize<SnmpDeviceCollector.SnmpCollectorConfig>(OptionsServeur);
+    }
+
+    private async Task ImprimantesAsync(CancellationToken ct)
+    {
+        var imprimantes = await new PrintersCollector(_lf.CreateLogger<PrintersCollector>()).CollectAsync(ct);
+        await _api.PrintersAsync(new { printers = imprimantes }, ct);
+    }
+
+    /// <summary>Métriques : relevés des onduleurs.</summary>
+    private async Task MetriquesAsync(CancellationToken ct)
+    {
+        var metriques = new Dictionary<string, object?>
+        {
+            ["ups"] = await new EatonUpsCollector(_lf.CreateLogger<EatonUpsCollector>(), _config).CollectAsync(ct),
+        };
+        await _api.MetricsAsync(metriques, ct);
+    }
+
+    /// <summary>Appareils SNMP de la configuration du serveur ; rien tant qu'il n'en a pas envoyé.</summary>
+    private async Task AppareilsSnmpAsync(CancellationToken ct)
+    {
+        if (_configSnmp is null) return;
+        await _api.SnmpDevicesAsync(await _snmp.CollectAsync(_configSnmp, ct), ct);
+    }
+
+    /// <summary>
+    /// Cartographie : les voisins de la table ARP sur les sous-réseaux balayés, chacun avec le nom
+    /// déjà connu ; les autres sont mis en résolution et leur nom part à un cycle suivant.
+    /// </summary>
+    private async Task CartographieAsync(CancellationToken ct)
+    {
+        var reseaux = ReseauLocal.SousReseauxABalayer();
+        var voisins = new List<object>();
+        foreach (var (ip, mac) in await TableArpAsync(ct))
+        {
+            if (!reseaux.Any(r => (Entier(ip) & Entier(r.Masque)) == Entier(r.Reseau))) continue;
+            // Diffusion et multidiffusion (entrées statiques de la table) ne sont pas des voisins.
+            if (!NomsVoisins.Interrogeable(ip.ToString(), mac)) continue;
+            _noms.Demander(ip.ToString(), mac);
+            voisins.Add(new { ip = ip.ToString(), mac, hostname = _noms.NomConnu(ip.ToString(), mac) });
+        }
+        await _api.NetworkAsync(new { neighbors = voisins }, ct);
+
+        static uint Entier(IPAddress a) => BinaryPrimitives.ReadUInt32BigEndian(a.GetAddressBytes());
+    }
+
+    /// <summary>Entrées (IPv4, MAC) de « arp -a » ; une entrée sans adresse matérielle est ignorée.</summary>
+    private static async Task<List<(IPAddress Ip, string Mac)>> TableArpAsync(CancellationToken ct)
+    {
+        var psi = new ProcessStartInfo("arp", "-a") { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
+        using var p = Process.Start(psi)!;
+        var sortie = await p.StandardOutput.ReadToEndAsync(ct);
+        await p.WaitForExitAsync(ct);
+        var entrees = new List<(IPAddress, string)>();
+        foreach (var ligne in sortie.Split('\n'))
+        {
+            var ip = Regex.Match(ligne, @"\b\d{1,3}(\.\d{1,3}){3}\b");
+            var mac = Regex.Match(ligne, @"[0-9a-fA-F]{2}([-:][0-9a-fA-F]{2}){5}");
+            if (ip.Success && mac.Success && IPAddress.TryParse(ip.Value, out var adresse))
+                entrees.Add((adresse, mac.Value.Replace("-", ":").ToUpperInvariant()));
+        }
+        return entrees;
     }
 
     private async Task VerifierMiseAJourAsync(CancellationToken ct)
