@@ -1,4 +1,8 @@
+using System.Buffers.Binary;
+using System.Diagnostics;
+using System.Net;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SyteVex.Inventory;
@@ -15,9 +19,10 @@ public sealed class Worker : BackgroundService
     // Périodes par défaut quand ni la configuration ni l'enrôlement n'en donnent.
     private const int HeartbeatDefautSec = 60;
     private const int InventaireDefautSec = 3600;
+    private const int MetriquesDefautSec = 300;
+    private const int CartographieDefautSec = 900;
     // Contrôle de version toutes les 6 h.
     private const int MiseAJourSec = 6 * 3600;
-    private const int MetriquesDefautSec = 300;
 
     private readonly Config _config;
     private readonly State _state;
@@ -39,6 +44,12 @@ public sealed class Worker : BackgroundService
     private UnifiLocalCollector.UnifiConfig? _unifi;
     private VeeamLocalCollector.VeeamConfig? _veeam;
     private Task _deploiement = Task.CompletedTask;
+    // Un seul collecteur SNMP pour la vie de l'agent : il garde ses mémoires par hôte d'un cycle à l'autre.
+    private readonly SnmpDeviceCollector _snmp;
+    // Dernière configuration SNMP reçue du serveur (null tant qu'il n'en a pas envoyé).
+    private SnmpDeviceCollector.SnmpCollectorConfig? _configSnmp;
+    // Noms des voisins de la cartographie, résolus en arrière-plan d'un cycle à l'autre.
+    private readonly NomsVoisins _noms = new();
 
     public Worker(Config config, State state, ApiClient api, PushLoggerSink journal, CommandExecutor executeur,
         RemoteSessionManager remote, UpdateChecker miseAJour, IHostApplicationLifetime vie, ILoggerFactory lf)
@@ -54,11 +65,13 @@ public sealed class Worker : BackgroundService
         _lf = lf;
         _log = lf.CreateLogger<Worker>();
         _usb = new UsbActivityMonitor(lf.CreateLogger<UsbActivityMonitor>());
+        _snmp = new SnmpDeviceCollector(lf.CreateLogger<SnmpDeviceCollector>());
     }
 
     private int HeartbeatSec => _config.HeartbeatSec ?? _enrolement?.heartbeat_interval_sec ?? HeartbeatDefautSec;
     private int InventaireSec => _config.InventorySec ?? _enrolement?.inventory_interval_sec ?? InventaireDefautSec;
     private int MetriquesSec => _config.MetricsSec ?? MetriquesDefautSec;
+    private int CartographieSec => _config.NetworkSec ?? CartographieDefautSec;
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
@@ -91,6 +104,9 @@ public sealed class Worker : BackgroundService
                 PeriodiquementAsync("usb", () => MetriquesSec, UsbAsync, ct),
                 PeriodiquementAsync("unifi", () => MetriquesSec, UnifiAsync, ct),
                 PeriodiquementAsync("veeam", () => MetriquesSec, VeeamAsync, ct),
+                PeriodiquementAsync("imprimantes", () => InventaireSec, ImprimantesAsync, ct),
+                PeriodiquementAsync("snmp", () => MetriquesSec, AppareilsSnmpAsync, ct),
+                PeriodiquementAsync("cartographie", () => CartographieSec, CartographieAsync, ct),
                 BoucleCommandesAsync(ct));
         }
         finally
@@ -179,12 +195,14 @@ public sealed class Worker : BackgroundService
     }
 
     /// <summary>
-    /// Réponse du heartbeat : configurations UniFi / Veeam gardées quand le serveur en envoie,
+    /// Réponse du heartbeat : configurations UniFi / Veeam / SNMP gardées quand le serveur en envoie,
     /// paquets à déployer lancés à part (une installation peut durer) — un déploiement à la fois.
     /// </summary>
     private void TraiterReponse(JsonElement rep, CancellationToken ct)
     {
         if (rep.ValueKind != JsonValueKind.Object) return;
+        if (rep.TryGetProperty("snmp", out var s) && s.ValueKind == JsonValueKind.Object)
+            _configSnmp = s.Deserialize<SnmpDeviceCollector.SnmpCollectorConfig>(CommandExecutor.OptionsServeur);
         if (rep.TryGetProperty("unifi", out var u) && u.ValueKind == JsonValueKind.Object)
             _unifi = u.Deserialize<UnifiLocalCollector.UnifiConfig>(CommandExecutor.OptionsServeur);
         if (rep.TryGetProperty("veeam", out var v) && v.ValueKind == JsonValueKind.Object)
@@ -229,13 +247,20 @@ public sealed class Worker : BackgroundService
         await _api.InventoryAsync(inventaire, ct);
     }
 
-    /// <summary>Métriques : processus les plus gourmands et température.</summary>
+    private async Task ImprimantesAsync(CancellationToken ct)
+    {
+        var imprimantes = await new PrintersCollector(_lf.CreateLogger<PrintersCollector>()).CollectAsync(ct);
+        await _api.PrintersAsync(new { printers = imprimantes }, ct);
+    }
+
+    /// <summary>Métriques : processus les plus gourmands, température et relevés des onduleurs.</summary>
     private async Task MetriquesAsync(CancellationToken ct)
     {
         var metriques = new Dictionary<string, object?>
         {
             ["processes"] = new ProcessesCollector(_lf.CreateLogger<ProcessesCollector>()).Collect(),
             ["thermal"] = new ThermalCollector(_lf.CreateLogger<ThermalCollector>()).Collect(),
+            ["ups"] = await new EatonUpsCollector(_lf.CreateLogger<EatonUpsCollector>(), _config).CollectAsync(ct),
         };
         await _api.MetricsAsync(metriques, ct);
     }
@@ -258,6 +283,52 @@ public sealed class Worker : BackgroundService
         if (_veeam is null) return;
         var res = await new VeeamLocalCollector(_lf.CreateLogger<VeeamLocalCollector>()).PollAsync(_veeam, ct);
         await _api.VeeamLocalAsync(res, ct);
+    }
+
+    /// <summary>Appareils SNMP de la configuration du serveur ; rien tant qu'il n'en a pas envoyé.</summary>
+    private async Task AppareilsSnmpAsync(CancellationToken ct)
+    {
+        if (_configSnmp is null) return;
+        await _api.SnmpDevicesAsync(await _snmp.CollectAsync(_configSnmp, ct), ct);
+    }
+
+    /// <summary>
+    /// Cartographie : les voisins de la table ARP sur les sous-réseaux balayés, chacun avec le nom
+    /// déjà connu ; les autres sont mis en résolution et leur nom part à un cycle suivant.
+    /// </summary>
+    private async Task CartographieAsync(CancellationToken ct)
+    {
+        var reseaux = ReseauLocal.SousReseauxABalayer();
+        var voisins = new List<object>();
+        foreach (var (ip, mac) in await TableArpAsync(ct))
+        {
+            if (!reseaux.Any(r => (Entier(ip) & Entier(r.Masque)) == Entier(r.Reseau))) continue;
+            // Diffusion et multidiffusion (entrées statiques de la table) ne sont pas des voisins.
+            if (!NomsVoisins.Interrogeable(ip.ToString(), mac)) continue;
+            _noms.Demander(ip.ToString(), mac);
+            voisins.Add(new { ip = ip.ToString(), mac, hostname = _noms.NomConnu(ip.ToString(), mac) });
+        }
+        await _api.NetworkAsync(new { neighbors = voisins }, ct);
+
+        static uint Entier(IPAddress a) => BinaryPrimitives.ReadUInt32BigEndian(a.GetAddressBytes());
+    }
+
+    /// <summary>Entrées (IPv4, MAC) de « arp -a » ; une entrée sans adresse matérielle est ignorée.</summary>
+    private static async Task<List<(IPAddress Ip, string Mac)>> TableArpAsync(CancellationToken ct)
+    {
+        var psi = new ProcessStartInfo("arp", "-a") { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
+        using var p = Process.Start(psi)!;
+        var sortie = await p.StandardOutput.ReadToEndAsync(ct);
+        await p.WaitForExitAsync(ct);
+        var entrees = new List<(IPAddress, string)>();
+        foreach (var ligne in sortie.Split('\n'))
+        {
+            var ip = Regex.Match(ligne, @"\b\d{1,3}(\.\d{1,3}){3}\b");
+            var mac = Regex.Match(ligne, @"[0-9a-fA-F]{2}([-:][0-9a-fA-F]{2}){5}");
+            if (ip.Success && mac.Success && IPAddress.TryParse(ip.Value, out var adresse))
+                entrees.Add((adresse, mac.Value.Replace("-", ":").ToUpperInvariant()));
+        }
+        return entrees;
     }
 
     private async Task VerifierMiseAJourAsync(CancellationToken ct)
