@@ -47,6 +47,7 @@ public sealed class RemoteSessionManager
         public WebRtcPeer Pair { get; } = pair;
         public SessionActivityLog Activite { get; } = new();
         public int InjectionsRefusees;
+        public SeanceMedia Media = null!;
     }
 
     public IReadOnlyList<SeanceInstantane> Instantane()
@@ -99,6 +100,7 @@ public sealed class RemoteSessionManager
         }
 
         var seance = new Seance(sessionId, intervenant, UserSessionImpersonator.GetActiveConsoleSessionId(), pair);
+        seance.Media = new SeanceMedia(_log, sessionId, pair, seance.Activite, () => Interlocked.Increment(ref seance.InjectionsRefusees));
         pair.IceStateChanged += etat =>
         {
             if (etat is RTCIceConnectionState.failed or RTCIceConnectionState.closed)
@@ -107,6 +109,7 @@ public sealed class RemoteSessionManager
         lock (_verrou) _seances[sessionId] = seance;
         RemoteLog.Write(sessionId, $"session ouverte par {intervenant} (session Windows {seance.SessionWindows?.ToString() ?? "inconnue"})");
         _log.LogInformation("[remote] Session {Id} ouverte par {Intervenant}", sessionId, intervenant);
+        seance.Media.Demarrer();
         SeancesChangees?.Invoke();
         return (true, reponse);
     }
@@ -242,6 +245,8 @@ public sealed class RemoteSessionManager
 
     private async Task FermerAsync(Seance s, string motif)
     {
+        // Plus d'image ni d'entrée avant de fermer le pair.
+        await s.Media.DisposeAsync();
         try { await s.Pair.DisposeAsync(); }
         catch (Exception ex) { _log.LogDebug(ex, "[remote] Fermeture du pair {Id}", s.Id); }
         var bilan = s.Activite.Snapshot(s.InjectionsRefusees);

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Drawing;
+using System.IO.Compression;
 using System.Runtime.InteropServices;
 
 namespace SyteVex.Remote;
@@ -292,6 +293,43 @@ internal static class TuilesV2
                 Buffer.BlockCopy(bgra, (source.Y + y) * stride + xSrc, bgra,
                     (destination.Y + y) * stride + xDest, widthRect);
         }
+    }
+
+    /// <summary>
+    /// Image PNG (RVB 8 bits, chaque ligne filtrée « Sub », zlib) de la zone <paramref name="z"/>
+    /// d'une trame BGRA de largeur <paramref name="w"/>.
+    /// </summary>
+    public static byte[] Png(byte[] bgra, int w, Rectangle z)
+    {
+        using var png = new MemoryStream();
+        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+        Span<byte> entete = stackalloc byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(entete, z.Width);
+        BinaryPrimitives.WriteInt32BigEndian(entete[4..], z.Height);
+        entete[8] = 8; // 8 bits par canal
+        entete[9] = 2; // RVB ; compression, filtrage et entrelacement : 0
+        EcrireBloc(png, "IHDR"u8, entete);
+        using var donnees = new MemoryStream();
+        using (var zlib = new ZLibStream(donnees, CompressionLevel.Fastest, leaveOpen: true))
+        {
+            var ligne = new byte[1 + z.Width * 3];
+            ligne[0] = 1; // filtre Sub : chaque octet moins celui du pixel de gauche
+            for (int y = z.Top; y < z.Bottom; y++)
+            {
+                for (int x = 0, o = (y * w + z.X) * 4, d = 1; x < z.Width; x++, o += 4, d += 3)
+                {
+                    ligne[d] = bgra[o + 2];
+                    ligne[d + 1] = bgra[o + 1];
+                    ligne[d + 2] = bgra[o];
+                }
+                // De droite à gauche, pour soustraire la valeur d'origine du pixel voisin.
+                for (int i = ligne.Length - 1; i > 3; i--) ligne[i] -= ligne[i - 3];
+                zlib.Write(ligne);
+            }
+        }
+        EcrireBloc(png, "IDAT"u8, donnees.GetBuffer().AsSpan(0, (int)donnees.Length));
+        EcrireBloc(png, "IEND"u8, default);
+        return png.ToArray();
     }
 
     private static void EcrireBloc(Stream s, ReadOnlySpan<byte> type, ReadOnlySpan<byte> donnees)

@@ -140,6 +140,10 @@ public sealed class RTCDataChannel
         readyState = RTCDataChannelState.closed;
         onclose?.Invoke();
     }
+
+    /// <summary>Sans SCTP, aucun message ne part (et aucun canal ne s'ouvre pour en envoyer).</summary>
+    public void send(string message) =>
+        throw new InvalidOperationException("Aucun transport SCTP : le message ne peut pas être envoyé.");
 }
 
 /// <summary>Paquet RTCP composé (RFC 3550 §6.1).</summary>

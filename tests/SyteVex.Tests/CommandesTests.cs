@@ -76,6 +76,10 @@ public class CommandesTests
         var s = Assert.Single(remote.Instantane());
         Assert.Equal(("s1", "Alice"), (s.SessionId, s.Intervenant));
         Assert.InRange(s.Debut, avant, DateTimeOffset.UtcNow);
+        // La capture démarre avec la session : sans DXGI ici, son échec est signalé et la session dure.
+        await a.AttendreAsync("heartbeat", hb => hb.TryGetProperty("logs", out var l) && l.EnumerateArray()
+            .Any(e => e.GetProperty("message").GetString()!.StartsWith("[remote] Capture impossible pour la session s1")));
+        Assert.True(remote.IsActive);
 
         var fin = await ExecuterAsync(a, dev, "end_remote_session", new { session_id = "s1" });
         Assert.True(fin.GetProperty("success").GetBoolean());
