@@ -149,32 +149,33 @@ public sealed class Integer32 : ISnmpData
     public override string ToString() => _valeur.ToString(CultureInfo.InvariantCulture);
 }
 
-public sealed class Counter32 : ISnmpData
+/// <summary>Entier non signé sur 32 bits (Counter32, Gauge32, TimeTicks) ; le texte est le nombre brut.</summary>
+public abstract class EntierNonSigne32 : ISnmpData
 {
     private readonly uint _valeur;
-    internal Counter32(uint valeur) => _valeur = valeur;
-    public SnmpType TypeCode => SnmpType.Counter32;
+    private protected EntierNonSigne32(uint valeur) => _valeur = valeur;
+    public abstract SnmpType TypeCode { get; }
     public uint ToUInt32() => _valeur;
     public override string ToString() => _valeur.ToString(CultureInfo.InvariantCulture);
 }
 
-public sealed class Gauge32 : ISnmpData
+public sealed class Counter32 : EntierNonSigne32
 {
-    private readonly uint _valeur;
-    internal Gauge32(uint valeur) => _valeur = valeur;
-    public SnmpType TypeCode => SnmpType.Gauge32;
-    public uint ToUInt32() => _valeur;
-    public override string ToString() => _valeur.ToString(CultureInfo.InvariantCulture);
+    internal Counter32(uint valeur) : base(valeur) { }
+    public override SnmpType TypeCode => SnmpType.Counter32;
 }
 
-/// <summary>Centièmes de seconde ; le texte est le nombre brut.</summary>
-public sealed class TimeTicks : ISnmpData
+public sealed class Gauge32 : EntierNonSigne32
 {
-    private readonly uint _valeur;
-    internal TimeTicks(uint valeur) => _valeur = valeur;
-    public SnmpType TypeCode => SnmpType.TimeTicks;
-    public uint ToUInt32() => _valeur;
-    public override string ToString() => _valeur.ToString(CultureInfo.InvariantCulture);
+    internal Gauge32(uint valeur) : base(valeur) { }
+    public override SnmpType TypeCode => SnmpType.Gauge32;
+}
+
+/// <summary>Centièmes de seconde.</summary>
+public sealed class TimeTicks : EntierNonSigne32
+{
+    internal TimeTicks(uint valeur) : base(valeur) { }
+    public override SnmpType TypeCode => SnmpType.TimeTicks;
 }
 
 public sealed class Counter64 : ISnmpData
