@@ -38,16 +38,25 @@ public sealed class RemoteSessionManager
 
     public sealed record SeanceInstantane(string SessionId, uint? SessionWindows, DateTimeOffset Debut, string Intervenant);
 
-    private sealed class Seance(string id, string intervenant, uint? sessionWindows, WebRtcPeer pair)
+    private sealed class Seance
     {
-        public string Id { get; } = id;
-        public string Intervenant { get; } = intervenant;
-        public uint? SessionWindows { get; } = sessionWindows;
+        public Seance(ILogger log, string id, string intervenant, uint? sessionWindows, WebRtcPeer pair)
+        {
+            Id = id;
+            Intervenant = intervenant;
+            SessionWindows = sessionWindows;
+            Pair = pair;
+            Media = new SeanceMedia(log, id, pair, Activite, () => Interlocked.Increment(ref InjectionsRefusees));
+        }
+
+        public string Id { get; }
+        public string Intervenant { get; }
+        public uint? SessionWindows { get; }
         public DateTimeOffset Debut { get; } = DateTimeOffset.UtcNow;
-        public WebRtcPeer Pair { get; } = pair;
+        public WebRtcPeer Pair { get; }
         public SessionActivityLog Activite { get; } = new();
+        public SeanceMedia Media { get; }
         public int InjectionsRefusees;
-        public SeanceMedia Media = null!;
     }
 
     public IReadOnlyList<SeanceInstantane> Instantane()
@@ -99,8 +108,7 @@ public sealed class RemoteSessionManager
             return (false, "Offre WebRTC refusée : " + ex.Message);
         }
 
-        var seance = new Seance(sessionId, intervenant, UserSessionImpersonator.GetActiveConsoleSessionId(), pair);
-        seance.Media = new SeanceMedia(_log, sessionId, pair, seance.Activite, () => Interlocked.Increment(ref seance.InjectionsRefusees));
+        var seance = new Seance(_log, sessionId, intervenant, UserSessionImpersonator.GetActiveConsoleSessionId(), pair);
         pair.IceStateChanged += etat =>
         {
             if (etat is RTCIceConnectionState.failed or RTCIceConnectionState.closed)
@@ -217,13 +225,7 @@ public sealed class RemoteSessionManager
 
     /// <summary>Termine une session ; false si elle n'existe pas (ou plus).</summary>
     public async Task<bool> TerminerAsync(string sessionId, string motif)
-    {
-        Seance? s;
-        lock (_verrou)
-            if (_seances.Remove(sessionId, out s) == false) return false;
-        await FermerAsync(s!, motif);
-        return true;
-    }
+        => await FermerToutesAsync(s => s.Id == sessionId, motif) > 0;
 
     /// <summary>Arrête toutes les sessions (fin du service ou de QuickSupport).</summary>
     public Task StopAsync() => FermerToutesAsync(_ => true, "arrêt de l'agent");
@@ -232,7 +234,7 @@ public sealed class RemoteSessionManager
     public Task StopPourSessionWindowsAsync(uint sessionWindows, string motif)
         => FermerToutesAsync(s => s.SessionWindows == sessionWindows, motif);
 
-    private async Task FermerToutesAsync(Func<Seance, bool> filtre, string motif)
+    private async Task<int> FermerToutesAsync(Func<Seance, bool> filtre, string motif)
     {
         List<Seance> cibles;
         lock (_verrou)
@@ -241,6 +243,7 @@ public sealed class RemoteSessionManager
             foreach (var s in cibles) _seances.Remove(s.Id);
         }
         await Task.WhenAll(cibles.Select(s => FermerAsync(s, motif)));
+        return cibles.Count;
     }
 
     private async Task FermerAsync(Seance s, string motif)
