@@ -154,6 +154,7 @@ public sealed class RemoteSessionManager
         while (!dialogue.IsCompleted && approbation is null)
         {
             await Task.WhenAny(dialogue, Task.Delay(2000, ct));
+            ct.ThrowIfCancellationRequested();
             if (dialogue.IsCompleted) break;
             // Décision prise sur le serveur pendant que la demande est affichée.
             var d = await _api.GetRemoteConsentDecisionAsync(sessionId, ct);

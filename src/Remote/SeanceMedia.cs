@@ -121,11 +121,23 @@ internal sealed class SeanceMedia : IAsyncDisposable
         }
     }
 
+    /// <summary>L'encodeur H.264, ou null quand aucun ne se construit : la capture passe alors aux tuiles.</summary>
+    private IFrameEncoder? EncodeurH264(int w, int h)
+    {
+        try { return FrameEncoderFactory.Create(w, h, DebitKbps, ImagesParSeconde, _log); }
+        catch (Exception ex)
+        {
+            _log.LogWarning("[remote] H.264 indisponible pour la session {Id} : {Msg} — moteur tuiles", _id, ex.Message);
+            return null;
+        }
+    }
+
     private void Diffuser(ScreenCaptureDxgi ecran, RTCDataChannel canal, CancellationToken ct)
     {
         int w = ecran.Width, h = ecran.Height;
         var moteur = CapaciteVideo.MoteurRecommande;
-        using var encodeur = moteur == "h264" ? FrameEncoderFactory.Create(w, h, DebitKbps, ImagesParSeconde, _log) : null;
+        using var encodeur = moteur == "h264" ? EncodeurH264(w, h) : null;
+        if (encodeur is null) moteur = "tuiles";
         var tuiles = encodeur is null ? new MoteurTuiles(w, h) : null;
         Envoyer(canal, Json(new { type = "ecran", moteur, largeur = tuiles?.Largeur ?? w, hauteur = tuiles?.Hauteur ?? h }));
         RemoteLog.Write(_id, $"capture {moteur} {w}x{h}{(encodeur is null ? "" : $" ({encodeur.Name})")}");
