@@ -1,3 +1,4 @@
+// Stand-in du serveur de gestion (hub) : commandes par appareil, serveurs ICE, accord et activité des sessions à distance.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -1,3 +1,4 @@
+// Stand-in du serveur de gestion (hub) : assistance à la volée QuickSupport (enrôlement par code, chat, fin).
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -25,14 +26,13 @@ public sealed partial class HubServeur
             return Results.Json(new { device_id = deviceId, agent_token = NouveauJeton(deviceId), short_code = court });
         });
 
-        // Le message de l'utilisateur est gardé ; le technicien (stand-in) lui répond par une commande chat_message.
+        // Le message de l'utilisateur est gardé ; la réponse du technicien est une commande chat_message
+        // mise en file par POST /stand-in/commands/{device}.
         app.MapPost("/api/agent/quicksupport-chat", (HttpRequest req, JsonElement corps) =>
         {
             var id = Authentifier(req);
             if (id is null) return Results.StatusCode(401);
             Garder("quicksupport-chat", id, corps);
-            var texte = corps.TryGetProperty("body", out var b) ? b.GetString() : null;
-            AjouterCommande(id, "chat_message", new JsonObject { ["corps"] = $"Reçu : {texte}", ["auteur_nom"] = "Technicien" });
             return Results.Json(new { ok = true });
         });
 

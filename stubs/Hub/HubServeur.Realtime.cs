@@ -1,3 +1,4 @@
+// Stand-in du serveur Realtime (canaux Phoenix sur WebSocket) qui réveille l'agent à chaque commande mise en file.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography.X509Certificates;
@@ -23,8 +24,6 @@ public sealed partial class HubServeur
 
     /// <summary>Racine https du hub (cible de réveil donnée à l'enrôlement), vide sans certificat.</summary>
     public string UrlTls { get; private set; } = "";
-    /// <summary>Cible de réveil donnée à l'enrôlement à la place de UrlTls (ex. une cible invalide).</summary>
-    public string? CibleReveilForcee { get; set; }
     /// <summary>Joins de canal agent:{device} acceptés.</summary>
     public int Jointures;
     public int CanauxOuverts => _connexions.Keys.Count(c => c.Device is not null);

@@ -1,3 +1,4 @@
+// Stand-in du serveur de gestion (hub) : sessions à distance ouvertes et closes, fin par l'utilisateur du poste.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -1,3 +1,4 @@
+// Stand-in du serveur de gestion (hub) : release de l'agent et binaire servi pour la mise à jour.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;

@@ -100,7 +100,7 @@ public sealed partial class HubServeur : IAsyncDisposable
                 agent_token = NouveauJeton(deviceId),
                 heartbeat_interval_sec = HeartbeatIntervalSec,
                 inventory_interval_sec = InventoryIntervalSec,
-                realtime_url = CibleReveilForcee ?? UrlTls,
+                realtime_url = UrlTls,
                 realtime_anon_key = CleAnon,
             });
         });

@@ -6,7 +6,7 @@ namespace SyteVex.Tests;
 public class QuickSupportTests
 {
     [Fact]
-    public async Task Chat_transmis_au_hub_et_reponse_du_technicien_en_commande()
+    public async Task Chat_transmis_au_hub_refuse_avant_enrolement_et_apres_purge()
     {
         await using var hub = await HubServeur.DemarrerAsync("j");
         var state = new State(NullLogger<State>.Instance, "qs-1");
@@ -18,8 +18,6 @@ public class QuickSupportTests
         state.Save(rep!.device_id, rep.agent_token);
         Assert.True(await api.QuickSupportChatAsync("bonjour", default));
         Assert.Equal("bonjour", hub.RecusSur("quicksupport-chat").Single().corps.GetProperty("body").GetString());
-        var commande = (await api.FetchCommandsAsync(default))!.Value.GetProperty("commands")[0];
-        Assert.Equal("chat_message", commande.GetProperty("type").GetString());
 
         // Appareil purgé : le message est refusé.
         hub.Purger(rep.device_id);

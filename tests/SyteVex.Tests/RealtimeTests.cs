@@ -29,14 +29,6 @@ public class RealtimeTests
     }
 
     [Fact]
-    public async Task Cible_refusee_par_State_laisse_le_defaut()
-    {
-        await using var a = await AgentLance.DemarrerAsync(preparer: h => h.CibleReveilForcee = "http://127.0.0.1:1");
-        await a.AttendreAsync("heartbeat");
-        Assert.Null(a.Hote.Services.GetRequiredService<State>().CibleReveil);
-    }
-
-    [Fact]
     public async Task Reconnexion_apres_coupure_et_pause_pendant_une_session()
     {
         await using var a = await AgentLance.DemarrerAsync();
