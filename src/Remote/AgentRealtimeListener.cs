@@ -145,7 +145,12 @@ public sealed class AgentRealtimeListener : IDisposable
                 }
                 if (_client != null) { try { await _client.DisposeAsync(); } catch { } _client = null; }
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException)
+            {
+                // Arrêt pendant la jonction : le client de ce passage n'a pas été vu par Dispose.
+                if (_client != null) { try { await _client.DisposeAsync(); } catch { } _client = null; }
+                break;
+            }
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "[realtime-listener] Disconnect, retry dans {S}s", backoffSec);

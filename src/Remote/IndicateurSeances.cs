@@ -273,8 +273,8 @@ public sealed class IndicateurSeances : BackgroundService
                     await hote.EnvoyerPoulsAsync();
                     continue;
                 }
-                _signatures[sid] = signature;
                 await hote.EnvoyerEtatAsync(liste);
+                _signatures[sid] = signature;
                 _log.LogInformation("[seance] Indicateur session {Sid} : {N} intervenant(s) — {Noms}",
                     sid, liste.Count, string.Join(", ", liste.Select(i => i.Nom)));
             }
@@ -344,6 +344,8 @@ public sealed class IndicateurSeances : BackgroundService
             // finish later, and the rest of the sequence still runs.
             if (await Task.WhenAny(coupure, Task.Delay(TimeSpan.FromSeconds(5))) != coupure)
                 _log.LogWarning("[seance] Coupure locale non terminée en 5 s (session {Sid}) — on continue sans attendre", sessionWindows);
+            else
+                await coupure; // une coupure en échec lève ici : rien n'est annoncé comme coupé
             RemoteLog.Write("indicateur", $"arrêt par l'utilisateur du poste (session Windows {sessionWindows}, via {via}) — {ciblees.Count} séance(s) coupée(s) localement");
 
             // Garde de 15 min, annoncée aussi au poste.
@@ -449,10 +451,10 @@ public sealed class IndicateurSeances : BackgroundService
         var ps = new PipeSecurity();
 
         // Tout utilisateur peut se connecter : c'est la session Windows de l'appelant
-        // qui décide de ce qui est coupé.
+        // qui décide de ce qui est coupé. Seul le service crée des instances du tube.
         ps.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-            PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.CreateNewInstance |
+            PipeAccessRights.ReadData | PipeAccessRights.WriteData |
             PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes |
             PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions,
             AccessControlType.Allow));

@@ -39,7 +39,7 @@ internal sealed class ScreenCaptureDxgi : IDisposable
     // 12.x d’abord, puis 11.x.
     private static readonly FeatureLevel[] FeatureLevels =
     {
-        FeatureLevel.Level_12_1, FeatureLevel.Level_12_0, FeatureLevel.Level_12_2,
+        FeatureLevel.Level_12_2, FeatureLevel.Level_12_1, FeatureLevel.Level_12_0,
         FeatureLevel.Level_11_1, FeatureLevel.Level_11_0
     };
 

@@ -27,6 +27,8 @@ public sealed class SessionIndicatorHost : IAsyncDisposable
     private StreamReader? _reader;
     private StreamWriter? _writer;
     private int? _helperPid;
+    // Tenu dès le lancement : son handle réserve le PID au helper, même après sa sortie.
+    private Process? _helper;
     private bool _avisFinEnvoye;
     private bool _disposed;
 
@@ -93,6 +95,9 @@ public sealed class SessionIndicatorHost : IAsyncDisposable
 
         _helperPid = UserSessionImpersonator.CreateProcessInUserSession(
             SessionWindows, trayExe, "--indicateur " + _pipeName, _log);
+        if (_helperPid is not null)
+            try { _helper = Process.GetProcessById(_helperPid.Value); _ = _helper.SafeHandle; }
+            catch { /* déjà sorti */ }
         if (_helperPid is null)
         {
             _log.LogInformation("[seance] Indicateur : spawn impossible dans la session {Sid}" +
@@ -250,12 +255,8 @@ public sealed class SessionIndicatorHost : IAsyncDisposable
     {
         try
         {
-            if (_helperPid is not null)
-            {
-                var p = Process.GetProcessById(_helperPid.Value);
-                // A process that has exited, or whose PID is gone, throws and is ignored.
-                if (!p.HasExited) p.Kill();
-            }
+            // A helper that has exited is left alone; its PID may already belong to another process.
+            if (_helper is { HasExited: false }) _helper.Kill();
         }
         catch { /* déjà mort */ }
     }
@@ -279,11 +280,10 @@ public sealed class SessionIndicatorHost : IAsyncDisposable
         // Set first, so a repeated dispose does nothing and EcrireAsync stops taking new lines.
         _disposed = true;
         // L'avis de fin est déjà posté : on laisse au helper jusqu'à 25 s pour quitter seul.
-        if (_avisFinEnvoye && _helperPid is not null)
+        if (_avisFinEnvoye && _helper is { } ph)
         {
             try
             {
-                var ph = Process.GetProcessById(_helperPid.Value);
                 // The helper gets up to 25 s to show the end notice and exit by itself. After
                 // that, TuerHelper below kills it anyway.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(25));
@@ -293,6 +293,7 @@ public sealed class SessionIndicatorHost : IAsyncDisposable
             catch { /* helper déjà parti */ }
         }
         TuerHelper();
+        _helper?.Dispose();
         await FermerPipeAsync();
         _ecriture.Dispose();
     }

@@ -143,49 +143,58 @@ public sealed class MediaFoundationH264Encoder : IFrameEncoder
         // MFStartup — MFShutdown en fin de vie par Dispose
         MediaFactory.MFStartup(fFastSpeed: false).CheckError();
 
-        // Stratégie : essayer HARDWARE d'abord (NVENC/QSV/AMF), sinon SOFTWARE.
-        string encoderName;
-        bool isHardware;
-        _encoder = TryActivateAndConfigure(width, height, targetBitrateKbps, targetFps, out encoderName, out isHardware, log)
-                   ?? throw new InvalidOperationException(
-                       "Aucun MFT H.264 disponible (hardware nécessite D3D11 manager pour NV12, et software MS a échoué à init).");
-        Name = encoderName;
-        IsHardware = isHardware;
-        _fps = targetFps;
-
-        // Message de début de streaming.
-        _encoder.ProcessMessage(TMessageType.NotifyBeginStreaming, 0);
-
-        // Images-clés régulières : groupe de 2 secondes via ICodecAPI.
-        _codecApi = CodecApiReglages.Obtenir(_encoder.NativePointer, log);
-        // GOP size is two seconds of frames with a floor of 2: 30 fps gives 60, and 0 fps gives 2.
-        uint gop = (uint)Math.Max(2, targetFps * 2);
-        bool gopAccepte = CodecApiReglages.PoserEntier(_codecApi, CodecApiReglages.GopSize, gop, log, "taille de groupe");
-        _log.LogInformation(
-            "[encoder] Images-clés : ICodecAPI={Api}, groupe de {Gop} images {Etat}",
-            _codecApi != null ? "oui" : "NON", gop,
-            gopAccepte ? "accepté" : "REFUSÉ — le flux risque de n'avoir qu'une seule image-clé");
-
-        // Buffer dynamique selon stream info du MFT.
-        var outputInfo = _encoder.GetOutputStreamInfo(0);
-        // When the transform reports size 0, a 1 MiB buffer per output sample is used instead.
-        _outputBufferSize = outputInfo.Size > 0 ? outputInfo.Size : 1024 * 1024;
-        _outputProvidesSamples = (outputInfo.Flags & MftOutputStreamProvidesSamples) != 0;
-
-        // NV12 is a full-size Y plane followed by one interleaved UV plane at quarter resolution;
-        // for 1280x720 the Y plane is 921600 bytes and the buffer 1382400. Odd widths or heights
-        // are not rounded up here.
-        _yPlaneSize = width * height;
-        _nv12Size = _yPlaneSize + (_yPlaneSize / 2);
-        _nv12Buffer = new byte[_nv12Size];
-
-        _log.LogInformation(
-            "[encoder] Pipeline H.264 prêt : {Name} (hw={Hw}) {W}x{H} @ {Fps}fps {Kbps}kbps profile=Baseline low-latency=on, outBufSize={OutSize} providesSamples={Provides}",
-            Name, IsHardware, width, height, targetFps, targetBitrateKbps, _outputBufferSize, _outputProvidesSamples);
-
-        if (!IsHardware)
+        try
         {
-            _log.LogInformation("[encoder] ⚠ MFT SOFTWARE actif (CPU). Pour activer NVENC/QSV/AMF il faut un IMFDXGIDeviceManager partagé avec ScreenCaptureDxgi (Phase 2 GPU pipeline).");
+            // Stratégie : essayer HARDWARE d'abord (NVENC/QSV/AMF), sinon SOFTWARE.
+            string encoderName;
+            bool isHardware;
+            _encoder = TryActivateAndConfigure(width, height, targetBitrateKbps, targetFps, out encoderName, out isHardware, log)
+                       ?? throw new InvalidOperationException(
+                           "Aucun MFT H.264 disponible (hardware nécessite D3D11 manager pour NV12, et software MS a échoué à init).");
+            Name = encoderName;
+            IsHardware = isHardware;
+            _fps = targetFps;
+
+            // Message de début de streaming.
+            _encoder.ProcessMessage(TMessageType.NotifyBeginStreaming, 0);
+
+            // Images-clés régulières : groupe de 2 secondes via ICodecAPI.
+            _codecApi = CodecApiReglages.Obtenir(_encoder.NativePointer, log);
+            // GOP size is two seconds of frames with a floor of 2: 30 fps gives 60, and 0 fps gives 2.
+            uint gop = (uint)Math.Max(2, targetFps * 2);
+            bool gopAccepte = CodecApiReglages.PoserEntier(_codecApi, CodecApiReglages.GopSize, gop, log, "taille de groupe");
+            _log.LogInformation(
+                "[encoder] Images-clés : ICodecAPI={Api}, groupe de {Gop} images {Etat}",
+                _codecApi != null ? "oui" : "NON", gop,
+                gopAccepte ? "accepté" : "REFUSÉ — le flux risque de n'avoir qu'une seule image-clé");
+
+            // Buffer dynamique selon stream info du MFT.
+            var outputInfo = _encoder.GetOutputStreamInfo(0);
+            // When the transform reports size 0, a 1 MiB buffer per output sample is used instead.
+            _outputBufferSize = outputInfo.Size > 0 ? outputInfo.Size : 1024 * 1024;
+            _outputProvidesSamples = (outputInfo.Flags & MftOutputStreamProvidesSamples) != 0;
+
+            // NV12 is a full-size Y plane followed by one interleaved UV plane at quarter resolution;
+            // for 1280x720 the Y plane is 921600 bytes and the buffer 1382400. An odd height gets one
+            // more UV row; odd widths are not rounded up here.
+            _yPlaneSize = width * height;
+            _nv12Size = _yPlaneSize + ((height + 1) / 2) * width;
+            _nv12Buffer = new byte[_nv12Size];
+
+            _log.LogInformation(
+                "[encoder] Pipeline H.264 prêt : {Name} (hw={Hw}) {W}x{H} @ {Fps}fps {Kbps}kbps profile=Baseline low-latency=on, outBufSize={OutSize} providesSamples={Provides}",
+                Name, IsHardware, width, height, targetFps, targetBitrateKbps, _outputBufferSize, _outputProvidesSamples);
+
+            if (!IsHardware)
+            {
+                _log.LogInformation("[encoder] ⚠ MFT SOFTWARE actif (CPU). Pour activer NVENC/QSV/AMF il faut un IMFDXGIDeviceManager partagé avec ScreenCaptureDxgi (Phase 2 GPU pipeline).");
+            }
+        }
+        catch
+        {
+            // Une étape en échec après MFStartup : transform et Media Foundation sont libérés.
+            Dispose();
+            throw;
         }
     }
 
