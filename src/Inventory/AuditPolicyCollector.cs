@@ -18,21 +18,21 @@ public sealed class AuditPolicyCollector
     public AuditPolicyCollector(ILogger<AuditPolicyCollector> log) => _log = log;
 
     /// <summary>Sous-catégories d'audit dont l'absence casse tout suivi sérieux.
-    /// Nom anglais canonique : identique sur toutes les locales, contrairement au libellé
+    /// Reconnues par leur GUID : identique sur toutes les locales, contrairement au libellé
     /// affiché (« Ouverture de session » / « Logon » selon l'OS).</summary>
-    private static readonly (string cle, string libelle)[] Essentielles =
+    private static readonly (string cle, string guid, string libelle)[] Essentielles =
     {
-        ("File System", "Accès aux fichiers et dossiers"),
-        ("File Share", "Accès aux partages réseau"),
-        ("Detailed File Share", "Détail des accès aux partages"),
-        ("Removable Storage", "Supports amovibles (clés USB)"),
-        ("Logon", "Ouvertures de session"),
-        ("Logoff", "Fermetures de session"),
-        ("Account Lockout", "Comptes verrouillés"),
-        ("User Account Management", "Création / modification de comptes"),
-        ("Security Group Management", "Modification des groupes"),
-        ("Directory Service Changes", "Modifications de l'annuaire (AD)"),
-        ("Audit Policy Change", "Modification de la politique d'audit"),
+        ("File System", "{0CCE921D-69AE-11D9-BED3-505054503030}", "Accès aux fichiers et dossiers"),
+        ("File Share", "{0CCE9224-69AE-11D9-BED3-505054503030}", "Accès aux partages réseau"),
+        ("Detailed File Share", "{0CCE9244-69AE-11D9-BED3-505054503030}", "Détail des accès aux partages"),
+        ("Removable Storage", "{0CCE9245-69AE-11D9-BED3-505054503030}", "Supports amovibles (clés USB)"),
+        ("Logon", "{0CCE9215-69AE-11D9-BED3-505054503030}", "Ouvertures de session"),
+        ("Logoff", "{0CCE9216-69AE-11D9-BED3-505054503030}", "Fermetures de session"),
+        ("Account Lockout", "{0CCE9217-69AE-11D9-BED3-505054503030}", "Comptes verrouillés"),
+        ("User Account Management", "{0CCE9235-69AE-11D9-BED3-505054503030}", "Création / modification de comptes"),
+        ("Security Group Management", "{0CCE9237-69AE-11D9-BED3-505054503030}", "Modification des groupes"),
+        ("Directory Service Changes", "{0CCE923C-69AE-11D9-BED3-505054503030}", "Modifications de l'annuaire (AD)"),
+        ("Audit Policy Change", "{0CCE922F-69AE-11D9-BED3-505054503030}", "Modification de la politique d'audit"),
     };
 
     /// <summary>
@@ -70,10 +70,10 @@ public sealed class AuditPolicyCollector
         List<string> m = new();
         // An unread policy yields an empty list rather than all eleven labels.
         if (!s.lecture_ok) return m;
-        foreach ((string cle, string libelle) in Essentielles)
+        foreach ((_, string guid, string libelle) in Essentielles)
         {
             CategorieAudit? cat = s.audit.FirstOrDefault(
-                a => string.Equals(a.sous_categorie, cle, StringComparison.OrdinalIgnoreCase));
+                a => string.Equals(a.guid, guid, StringComparison.OrdinalIgnoreCase));
             // A subcategory absent from the output counts as missing, the same as one that is
             // present but inactive.
             if (cat == null || !cat.actif) m.Add(libelle);
@@ -136,6 +136,7 @@ public sealed class AuditPolicyCollector
             {
                 categorie = categorie,
                 sous_categorie = sous,
+                guid = c[3].Trim(),
                 reglage = Normaliser(reglage),
                 actif = !reglage.Contains("No Auditing", StringComparison.OrdinalIgnoreCase)
                      && !reglage.Equals("Aucun", StringComparison.OrdinalIgnoreCase)
@@ -269,6 +270,8 @@ public sealed class AuditPolicyCollector
     {
         public string? categorie { get; set; }
         public string? sous_categorie { get; set; }
+        /// <summary>GUID de la sous-catégorie (colonne 3 d'auditpol /r) ; interne, non remonté.</summary>
+        internal string? guid { get; set; }
         /// <summary>aucun | succes | echec | succes_echec — code stable, pas le libellé de l'OS.</summary>
         public string? reglage { get; set; }
         public bool actif { get; set; }

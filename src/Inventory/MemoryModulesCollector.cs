@@ -66,7 +66,7 @@ public sealed class MemoryModulesCollector
     /// </summary>
     private static string? MapMemoryType(object? o) => TryInt(o) switch
     {
-        20 => "DDR",         21 => "DDR2",        22 => "DDR2 FB-DIMM",
+        18 => "DDR",         19 => "DDR2",        20 => "DDR2 FB-DIMM",
         24 => "DDR3",        26 => "DDR4",        34 => "DDR5",
         _ => null,
     };

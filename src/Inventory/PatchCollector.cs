@@ -24,7 +24,9 @@ public sealed class PatchCollector
         {
             // Only the three properties that are used are requested from WMI.
             using var s = new ManagementObjectSearcher("SELECT HotFixID,Description,InstalledOn FROM Win32_QuickFixEngineering");
-            foreach (var o in s.Get().OfType<ManagementObject>())
+            using var resultats = s.Get();
+            foreach (var o in resultats.OfType<ManagementObject>())
+            using (o)
             {
                 var kb = o["HotFixID"]?.ToString()?.Trim();
                 // Entries without a HotFixID are skipped, so every KbEntry has a kb value.

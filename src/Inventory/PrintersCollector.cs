@@ -55,10 +55,10 @@ public sealed class PrintersCollector
     private const string OID_TRAY_MAX_BASE      = "1.3.6.1.2.1.43.8.2.1.9.1";  // prtInputMaxCapacity.{idx}
     private const string OID_TRAY_LEVEL_BASE    = "1.3.6.1.2.1.43.8.2.1.10.1"; // prtInputCurrentLevel.{idx}
 
-    // Compteurs pages par marqueur (prtMarkerLifeCount) + type de couleur (prtMarkerColorantValue).
+    // Compteurs pages par marqueur (prtMarkerLifeCount) + nombre de colorants (prtMarkerProcessColorants).
     // Somme des marqueurs monochromes -> PagesMono, somme des couleurs -> PagesColor.
     private const string OID_MARKER_LIFECOUNT  = "1.3.6.1.2.1.43.10.2.1.4";    // prtMarkerLifeCount.{idx}
-    private const string OID_MARKER_COLORANTS  = "1.3.6.1.2.1.43.10.2.1.5";    // prtMarkerColorantValue.{idx}
+    private const string OID_MARKER_COLORANTS  = "1.3.6.1.2.1.43.10.2.1.6";    // prtMarkerProcessColorants.{idx}
 
     // Compteurs OID tiers (Ricoh) : chaque compteur = un triplet (ndx) d'OIDs paralleles donnant son nom
     // (string) et sa valeur (integer). Le nom est le seul signal fiable pour separer mono/couleur.
@@ -382,15 +382,15 @@ public sealed class PrintersCollector
             // Receptacle = bac de recuperation (classe 4) — on ne le traite pas comme une cartouche.
             bool isReceptacle = classe == 4;
 
-            // Pourcentage : unité 11 = niveau déjà exprimé en pourcentage, sinon calcul sur la capacité connue.
+            // Pourcentage : unité 19 = niveau déjà exprimé en pourcentage, sinon calcul sur la capacité connue.
             int? percent = null;
             // Negative levels never produce a percentage, so a row can carry a Level with a null
             // Percent.
             if (niveau is >= 0)
             {
-                if (unite == 11)
+                if (unite == 19)
                 {
-                    // Unit 11 values above 100 are clamped to 100. Other units are not clamped, so
+                    // Unit 19 values above 100 are clamped to 100. Other units are not clamped, so
                     // 150 of 100 gives 150.
                     percent = Math.Min(100, niveau.Value);
                 }
@@ -503,8 +503,8 @@ public sealed class PrintersCollector
 
     /// <summary>
     /// Lecture du compteur d'impressions via le Printer-MIB prtMarkerLifeCount (table .43.10.2.1.4) :
-    /// chaque marqueur expose un compteur absolu, associé à un code couleur (table .43.10.2.1.5) de même
-    /// index. Les codes &lt;= 1 sont comptés en mono, &gt;= 3 en couleur. Renvoie (mono, couleur).
+    /// chaque marqueur expose un compteur absolu, associé à son nombre de colorants (table .43.10.2.1.6) de
+    /// même index. Les nombres &lt;= 1 sont comptés en mono, &gt;= 3 en couleur. Renvoie (mono, couleur).
     /// </summary>
     private async Task<(long? mono, long? color)> LireCompteursMarqueursAsync(IPAddress ip, CancellationToken ct)
     {
@@ -524,7 +524,7 @@ public sealed class PrintersCollector
                 int dot = index.LastIndexOf(OID_MARKER_LIFECOUNT, StringComparison.Ordinal);
                 if (dot >= 0) index = index[(dot + OID_MARKER_LIFECOUNT.Length)..];
 
-                // Cherche la couleur correspondante (indexée pareil : .43.10.2.1.5.1.1, .43.10.2.1.5.1.2, ...)
+                // Cherche la couleur correspondante (indexée pareil : .43.10.2.1.6.1.1, .43.10.2.1.6.1.2, ...)
                 Variable? couleurVar = null;
                 foreach ((string cleCouleur, var valCouleur) in colors)
                 {
@@ -535,8 +535,8 @@ public sealed class PrintersCollector
                 if (!long.TryParse(val.Data.ToString(), out long c) || c <= 0) continue;
                 if (!int.TryParse(couleurVar.Data.ToString(), out var colorCode)) continue;
 
-                // Code 2 matches neither branch and is ignored. For example, markers (5000, code
-                // 1) and (1200, code 4) give mono 5000 and colour 1200.
+                // Two colorants match neither branch and are ignored. For example, markers (5000,
+                // 1 colorant) and (1200, 4 colorants) give mono 5000 and colour 1200.
                 if (colorCode >= 3) couleur = (couleur ?? 0) + c;
                 else if (colorCode <= 1) mono = (mono ?? 0) + c;
             }

@@ -279,16 +279,16 @@ public sealed class SessionsCollector
 
                 int? age = null;
                 var rawAge = obj["PasswordAge"];
-                // Negative or unparsable ages are left null rather than reported.
-                if (rawAge is not null && long.TryParse(rawAge.ToString(), out var ageSec) && ageSec >= 0)
+                // PasswordAge is a CIM interval "ddddddddHHMMSS.mmmmmm:000" whose first 8 digits are
+                // whole days. Unparsable ages are left null rather than reported.
+                if (rawAge?.ToString() is { Length: >= 8 } ageCim && int.TryParse(ageCim[..8], out var jours))
                 {
-                    var span = TimeSpan.FromSeconds(ageSec);
-                    // The cast truncates toward zero. For example, 200000 s is 2.31 days and
-                    // becomes 2.
-                    age = (int)span.TotalDays;
+                    age = jours;
                 }
 
-                bool? expires = obj["PasswordExpires"] as bool?;
+                // PasswordExpires holds the expiry date (a CIM datetime): a date means the password
+                // expires; without one nothing is claimed.
+                bool? expires = obj["PasswordExpires"] is null ? null : true;
                 return (age, expires);
             }
         }

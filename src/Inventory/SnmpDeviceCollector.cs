@@ -285,6 +285,7 @@ public sealed class SnmpDeviceCollector
             .ToArray();
 
         var gagnantes = new List<string>();
+        var muet = false;
 
         // Candidates are read one at a time so that one unknown OID cannot make the whole GET
         // fail; this costs one round trip per candidate on the first cycle, each with the full
@@ -292,7 +293,8 @@ public sealed class SnmpDeviceCollector
         foreach (var oid in candidates)
         {
             ct.ThrowIfCancellationRequested();
-            var (vars, _) = await LireAsync(cible, endpoint, [oid], v3, timeout, ct);
+            var (vars, erreur) = await LireAsync(cible, endpoint, [oid], v3, timeout, ct);
+            if (erreur is ("injoignable", _)) muet = true;
             var v = vars is null ? null : Texte(vars, oid);
             if (v is null) continue;
             gagnantes.Add(oid);
@@ -300,8 +302,8 @@ public sealed class SnmpDeviceCollector
         }
 
         // The result is stored even when empty, which is what lets the empty array mean "never
-        // retest".
-        _oidsRetenus[cible.Ip] = gagnantes.ToArray();
+        // retest"; a candidate that timed out leaves the probe to the next cycle.
+        if (!muet) _oidsRetenus[cible.Ip] = gagnantes.ToArray();
 
         _log.LogInformation(
             "[snmp] {Ip} : {N}/{Total} OID propriétaires répondent — relevées BRUTES, sans étiquette. " +

@@ -216,6 +216,8 @@ public sealed class UnifiLocalCollector
         var apiRoot = baseUrl + "/proxy/network/integration/v1";
 
         string? siteId = null;
+        // Un site configuré (autre que « default ») doit exister : pas de repli sur un autre site.
+        bool siteTrouve = string.IsNullOrEmpty(cfg.Site) || cfg.Site == "default";
         using (var sresp = await http.GetAsync(apiRoot + "/sites?limit=200", ct))
         {
             if (sresp.StatusCode == System.Net.HttpStatusCode.Unauthorized || sresp.StatusCode == System.Net.HttpStatusCode.Forbidden)
@@ -228,10 +230,11 @@ public sealed class UnifiLocalCollector
                     var id = Str(s, "id"); var name = Str(s, "name") ?? Str(s, "internalReference");
                     if (siteId is null) siteId = id;
                     if (!string.IsNullOrEmpty(cfg.Site) && cfg.Site != "default" &&
-                        (cfg.Site == id || string.Equals(cfg.Site, name, StringComparison.OrdinalIgnoreCase))) { siteId = id; break; }
+                        (cfg.Site == id || string.Equals(cfg.Site, name, StringComparison.OrdinalIgnoreCase))) { siteId = id; siteTrouve = true; break; }
                 }
         }
         if (siteId is null) return new PollResult(false, "Aucun site trouvé sur le contrôleur", new());
+        if (!siteTrouve) return new PollResult(false, $"Site « {cfg.Site} » introuvable sur le contrôleur", new());
 
         var devices = new List<UnifiDevice>();
         using var dresp = await http.GetAsync(apiRoot + "/sites/" + siteId + "/devices?limit=200", ct);

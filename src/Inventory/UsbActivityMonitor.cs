@@ -1,3 +1,4 @@
+using System.Management;
 using System.Runtime.Versioning;
 using Microsoft.Extensions.Logging;
 
@@ -27,11 +28,12 @@ public sealed class UsbActivityMonitor
 
         try
         {
+            var usbFixes = VolumesUsbFixes();
             foreach (var drive in DriveInfo.GetDrives())
             {
                 // Drives that are not ready stay out of seen, so they are reported as removed
-                // below.
-                if (drive.DriveType != DriveType.Removable || !drive.IsReady) continue;
+                // below. A USB hard disk or SSD reports itself as fixed and is kept too.
+                if ((drive.DriveType != DriveType.Removable && !usbFixes.Contains(drive.Name)) || !drive.IsReady) continue;
                 var name = drive.Name;
                 seen.Add(name);
 
@@ -95,6 +97,27 @@ public sealed class UsbActivityMonitor
         }
 
         return events;
+    }
+
+    /// <summary>
+    /// Volumes (« E:\ ») posés sur un disque relié en USB (MSFT_Disk.BusType 7) : un disque dur ou
+    /// SSD USB se déclare fixe, pas amovible. Vide si le stockage WMI ne répond pas.
+    /// </summary>
+    private static HashSet<string> VolumesUsbFixes()
+    {
+        var volumes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        try
+        {
+            const string Stockage = @"root\Microsoft\Windows\Storage";
+            using var disques = new ManagementObjectSearcher(Stockage, "SELECT Number FROM MSFT_Disk WHERE BusType = 7");
+            var numeros = disques.Get().OfType<ManagementObject>().Select(d => Convert.ToUInt32(d["Number"])).ToHashSet();
+            using var partitions = new ManagementObjectSearcher(Stockage, "SELECT DiskNumber, DriveLetter FROM MSFT_Partition");
+            foreach (var p in partitions.Get().OfType<ManagementObject>())
+                if (numeros.Contains(Convert.ToUInt32(p["DiskNumber"])) && Convert.ToChar(p["DriveLetter"] ?? '\0') is var lettre and not '\0')
+                    volumes.Add($"{lettre}:\\");
+        }
+        catch { /* stockage WMI indisponible : seuls les volumes amovibles sont suivis */ }
+        return volumes;
     }
 
     /// <summary>

@@ -87,19 +87,27 @@ public sealed class VeeamLocalCollector
         {
             if (string.IsNullOrWhiteSpace(path) || !path.StartsWith("/")) return new ActionResult(false, "path (/…) requis");
             var isPost = string.Equals(what!.Trim(), "post", StringComparison.OrdinalIgnoreCase);
-            using var http = MakeClient(cfg);
-            using var req = new HttpRequestMessage(isPost ? HttpMethod.Post : HttpMethod.Get,
-                cfg.BaseUrl.TrimEnd('/') + path);
-            if (isPost)
-                req.Content = new StringContent(string.IsNullOrWhiteSpace(body) ? "{}" : body!, Encoding.UTF8, "application/json");
-            using var resp = await http.SendAsync(req, ct);
-            var raw = await resp.Content.ReadAsStringAsync(ct);
-            var jo = new JsonObject {
-                ["path"] = path, ["method"] = isPost ? "POST" : "GET", ["status"] = (int)resp.StatusCode,
-                ["content_type"] = resp.Content.Headers.ContentType?.ToString() ?? "",
-                ["body_head"] = Trunc(raw, 2500), ["body_len"] = raw.Length
-            };
-            return new ActionResult(true, null, jo.ToJsonString());
+            try {
+                using var http = MakeClient(cfg);
+                using var req = new HttpRequestMessage(isPost ? HttpMethod.Post : HttpMethod.Get,
+                    cfg.BaseUrl.TrimEnd('/') + path);
+                if (isPost)
+                    req.Content = new StringContent(string.IsNullOrWhiteSpace(body) ? "{}" : body!, Encoding.UTF8, "application/json");
+                using var resp = await http.SendAsync(req, ct);
+                var raw = await resp.Content.ReadAsStringAsync(ct);
+                var jo = new JsonObject {
+                    ["path"] = path, ["method"] = isPost ? "POST" : "GET", ["status"] = (int)resp.StatusCode,
+                    ["content_type"] = resp.Content.Headers.ContentType?.ToString() ?? "",
+                    ["body_head"] = Trunc(raw, 2500), ["body_len"] = raw.Length
+                };
+                return new ActionResult(true, null, jo.ToJsonString());
+            } catch (TaskCanceledException) {
+                return new ActionResult(false, "Délai dépassé (console VSPC injoignable ?)");
+            } catch (HttpRequestException ex) {
+                return new ActionResult(false, "Connexion impossible : " + ex.Message);
+            } catch (Exception ex) {
+                return new ActionResult(false, ex.Message);
+            }
         }
         if (!string.Equals(what?.Trim(), "swagger_paths", StringComparison.OrdinalIgnoreCase))
             return new ActionResult(false, "fetch inconnu : " + what);
@@ -146,7 +154,7 @@ public sealed class VeeamLocalCollector
     {
         if (string.IsNullOrWhiteSpace(cfg.BaseUrl)) return new PollResult(false, "URL de la console VSPC manquante", new(), new(), new(), new(), new());
         if (string.IsNullOrWhiteSpace(cfg.ApiKey)) return new PollResult(false, "Clé API manquante", new(), new(), new(), new(), new());
-        // Une société ≈ un client MSP. Chaque liste est demandée avec limit=500 :
+        // Une société ≈ un client MSP. Chaque liste est demandée par pages de 500, toutes lues :
         // un MSP gérant des centaines de clients doit tout voir.
         var apiRoot = cfg.BaseUrl.TrimEnd('/') + "/api/v3";
         try
@@ -290,16 +298,32 @@ public sealed class VeeamLocalCollector
         catch (Exception ex) { return new PollResult(false, ex.Message, new(), new(), new(), new(), new()); }
     }
 
-    private static async Task<(bool ok, string? error, JsonDocument? doc)> GetJsonAsync(HttpClient http, string url, CancellationToken ct)
+    private static async Task<(bool ok, string? error, JsonDocument? doc)> GetJsonAsync(HttpClient http, string url, CancellationToken ct, int offset = 0)
     {
-        using var resp = await http.GetAsync(url, ct);
+        using var resp = await http.GetAsync(offset == 0 ? url : $"{url}&offset={offset}", ct);
         if (resp.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
             return (false, $"Clé API refusée (HTTP {(int)resp.StatusCode}) sur {Path(url)}", null);
         var txt = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode)
             return (false, $"HTTP {(int)resp.StatusCode} sur {Path(url)} : {Trunc(txt, 160)}", null);
-        try { return (true, null, JsonDocument.Parse(txt)); }
+        JsonDocument doc;
+        try { doc = JsonDocument.Parse(txt); }
         catch (Exception ex) { return (false, "Réponse non-JSON sur " + Path(url) + " : " + ex.Message, null); }
+        // Une page tient au plus « limit » éléments : les suivantes sont lues tant que
+        // meta.pagingInfo.total n'est pas atteint, et rendues en une seule liste {"data":[...]}.
+        int lus = offset + EnumerateData(doc.RootElement).Count();
+        if (lus == offset || doc.RootElement.ValueKind != JsonValueKind.Object
+            || !(doc.RootElement.TryGetProperty("meta", out var meta) && meta.TryGetProperty("pagingInfo", out var pages)
+                 && pages.TryGetProperty("total", out var total) && total.ValueKind == JsonValueKind.Number && total.GetInt64() > lus))
+            return (true, null, doc);
+        var (suiteOk, suiteErr, suite) = await GetJsonAsync(http, url, ct, lus);
+        using (doc) using (suite)
+        {
+            if (!suiteOk) return (false, suiteErr, null);
+            var data = new JsonArray(EnumerateData(doc.RootElement).Concat(EnumerateData(suite!.RootElement))
+                .Select(e => JsonNode.Parse(e.GetRawText())).ToArray());
+            return (true, null, JsonDocument.Parse(new JsonObject { ["data"] = data }.ToJsonString()));
+        }
     }
 
     /// <summary>Éléments d'une page {"data":[...]} ou d'un tableau nu ;

@@ -17,7 +17,8 @@ public sealed partial class HubServeur
     private readonly Dictionary<string, JsonArray> _unifi = new() { ["devices"] = new(), ["networks"] = new() };
     // Jeton de session (cookie unifises / TOKEN) → jeton CSRF attendu sur les écritures.
     private readonly ConcurrentDictionary<string, string> _unifiSessions = new();
-    // Listes VSPC par chemin sous /api/v3 (POST /stand-in/veeam/{chemin}) ; un chemin non donné répond 404.
+    // Listes VSPC par chemin sous /api/v3 (POST /stand-in/veeam/{chemin}), servies par pages (limit, 100 par défaut,
+    // à partir d'offset) ; un chemin non donné répond 404.
     private readonly Dictionary<string, JsonArray> _veeam = new(StringComparer.OrdinalIgnoreCase);
 
     private void RoutesUnifiVeeam(WebApplication app)
@@ -46,9 +47,12 @@ public sealed partial class HubServeur
         {
             if (req.Headers.Authorization != "Bearer " + VeeamCle) return RefusVeeam(401, "Unauthorized");
             lock (_veeam)
-                return _veeam.TryGetValue(chemin, out var l)
-                    ? Results.Json(new { data = l.DeepClone(), meta = new { pagingInfo = new { total = l.Count, count = l.Count, offset = 0 } } })
-                    : RefusVeeam(404, "Not found");
+            {
+                if (!_veeam.TryGetValue(chemin, out var l)) return RefusVeeam(404, "Not found");
+                int offset = int.TryParse(req.Query["offset"], out var o) ? o : 0, limite = int.TryParse(req.Query["limit"], out var n) ? n : 100;
+                var page = new JsonArray(l.Skip(offset).Take(limite).Select(e => e?.DeepClone()).ToArray());
+                return Results.Json(new { data = page, meta = new { pagingInfo = new { total = l.Count, count = page.Count, offset } } });
+            }
         });
         app.MapPost("/veeam/api/v3/infrastructure/backupServers/jobs/{uid}/{action}", (HttpRequest req, string uid, string action) =>
             ActionVeeam(req, "infrastructure/backupServers/jobs", uid, action is "start" or "stop" or "retry" ? action : null));

@@ -94,20 +94,22 @@ public sealed class ManagementObjectSearcher(string scope, string query) : IDisp
     };
 }
 
-public sealed class ManagementObjectCollection : IEnumerable
+public sealed class ManagementObjectCollection : IEnumerable, IDisposable
 {
     private readonly List<ManagementObject> _objets;
     internal ManagementObjectCollection(List<ManagementObject> objets) => _objets = objets;
     public IEnumerator GetEnumerator() => _objets.GetEnumerator();
+    public void Dispose() { }
 }
 
-public sealed class ManagementObject
+public sealed class ManagementObject : IDisposable
 {
     private readonly Dictionary<string, object?> _proprietes;
     internal ManagementObject(Dictionary<string, object?> proprietes) => _proprietes = proprietes;
 
     public object? this[string propertyName] =>
         _proprietes.TryGetValue(propertyName, out var v) ? v : throw new ManagementException("Not found");
+    public void Dispose() { }
 }
 
 public class ManagementException(string message) : SystemException(message);

@@ -37,6 +37,7 @@ public class SnmpTests
         Assert.Equal(5, conso.Count);
         Assert.Equal(("cartouche_toner", "cyan", false, 35), (conso[1].GetProperty("type").GetString(), conso[1].GetProperty("color").GetString(),
             conso[1].GetProperty("isReceptacle").GetBoolean(), conso[1].GetProperty("percent").GetInt32()));
+        // Bac de récupération en pourcent (unité 19), de capacité inconnue.
         Assert.Equal(("bac_toner_usage", true, 20), (conso[4].GetProperty("type").GetString(), conso[4].GetProperty("isReceptacle").GetBoolean(), conso[4].GetProperty("percent").GetInt32()));
         Assert.Equal(new (string?, int, int)[] { ("Tray 1", 180, 250), ("MP Tray", 0, 50) }, p.GetProperty("paperTrays").EnumerateArray()
             .Select(t => (t.GetProperty("name").GetString(), t.GetProperty("level").GetInt32(), t.GetProperty("capacity").GetInt32())));

@@ -87,6 +87,9 @@ public class UnifiVeeamTests
         Assert.Null(r.Devices[0].state);
         Assert.Equal("Clé API refusée (401/403)", (await Unifi.PollAsync(Cfg("mauvaise"), default)).Error);
         Assert.Equal("Clé API manquante (mode Integration)", (await Unifi.PollAsync(Cfg(" "), default)).Error);
+        // Un site configuré absent du contrôleur est une erreur, pas un repli sur le premier site.
+        Assert.Equal("Site « Siege » introuvable sur le contrôleur",
+            (await Unifi.PollAsync(new(hub.Url + "/unifi-os", "api-key", "Siege", true, HubServeur.UnifiCle, null, null), default)).Error);
     }
 
     [Fact]
@@ -120,6 +123,9 @@ public class UnifiVeeamTests
         Assert.DoesNotContain("backupInfrastructure", r.Diag);
         Assert.Contains("wl[VirtualMachine]=ok; wl[Computer]=HTTP 404", r.Diag);
         Assert.Contains("servers=HTTP 404", r.Diag);
+        // Au-delà d'une page de 500 : la suite est lue aussi.
+        await Donner(hub, "veeam/infrastructure/backupServers/jobs", "[" + string.Join(",", Enumerable.Range(0, 501).Select(i => $"{{\"instanceUid\":\"j{i}\"}}")) + "]");
+        Assert.Equal(501, (await Veeam.PollAsync(cfg, default)).Jobs.Count);
 
         r = await Veeam.PollAsync(cfg with { ApiKey = "mauvaise" }, default);
         Assert.StartsWith("Clé API refusée (HTTP 401) sur /api/v3/organizations/companies", r.Error);
