@@ -464,13 +464,14 @@ public sealed class ApiClient : IDisposable
         var ttl = 3600;
         if (element.ValueKind == JsonValueKind.Object
             && element.TryGetProperty("ttl", out var ttlProp)
+            && ttlProp.ValueKind == JsonValueKind.Number
             && ttlProp.TryGetInt32(out var ttlVal) && ttlVal > 0)
         {
             ttl = ttlVal;
         }
         // Example: ttl 3600 is valid for 3300 s. Without ttl, 3600 also gives 3300 s (55 min). A
-        // ttl of 200 gives max(60, −100) = 60 s. A zero, negative or non-integer ttl falls back to
-        // 3600.
+        // ttl of 200 gives max(60, −100) = 60 s. A zero, negative, non-integer, text or null ttl
+        // falls back to 3600.
         var validFor = Math.Max(60, ttl - 300);
         // The element and its expiry are written together under the lock, so a reader never pairs
         // a new set with an old deadline.

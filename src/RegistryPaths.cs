@@ -55,16 +55,17 @@ public static class RegistryPaths
         int stateCount = TryCopy(LegacyStateKey, StateKey, StateValueNames, "identité");
 
         // Zero also results when every legacy value already exists in the new key. That case is
-        // reported as nothing to migrate.
-        if (cfgCount == 0 && stateCount == 0)
+        // reported as nothing to migrate; a failed copy (-1) has already been reported.
+        if (cfgCount <= 0 && stateCount <= 0)
         {
-            Report("Registre : rien à reprendre de l'ancienne clé (poste déjà en Pelnetra, ou installation neuve).");
+            if (cfgCount == 0 && stateCount == 0)
+                Report("Registre : rien à reprendre de l'ancienne clé (poste déjà en Pelnetra, ou installation neuve).");
             return;
         }
 
         Report(
-            $"Registre : bascule DalbeRen → Pelnetra effectuée ({cfgCount} valeur(s) de configuration, " +
-            $"{stateCount} valeur(s) d'identité). L'ancienne clé est CONSERVÉE (retour arrière possible).");
+            $"Registre : bascule DalbeRen → Pelnetra effectuée ({Math.Max(0, cfgCount)} valeur(s) de configuration, " +
+            $"{Math.Max(0, stateCount)} valeur(s) d'identité). L'ancienne clé est CONSERVÉE (retour arrière possible).");
     }
 
     // -- Copie champ par champ ---------------------
@@ -73,8 +74,8 @@ public static class RegistryPaths
     {
         try
         {
-            // Any registry exception is reported and counted as zero copies. Values written before
-            // the failure stay in place.
+            // Any registry exception is reported and counted as -1, apart from zero copies. Values
+            // written before the failure stay in place, each reported as it was written.
             return CopyMissingValues(sourceKey, destKey, names, label);
         }
         catch (Exception ex)
@@ -82,7 +83,7 @@ public static class RegistryPaths
             Report(
                 $"Registre ({label}) : reprise impossible ({ex.GetType().Name} : {ex.Message}). " +
                 $"L'agent continue en lisant directement l'ancienne clé.");
-            return 0;
+            return -1;
         }
     }
 

@@ -131,7 +131,7 @@ public sealed class UpdateChecker
             // défaut — un serveur compromis ne doit pas pouvoir redescendre un parc
             // jusqu'à une version connue pour ses failles.
             var retourArriere = release.AllowDowngrade
-                && !string.Equals(release.Version, _currentVersion, StringComparison.Ordinal)
+                && IsNewer(_currentVersion, release.Version)
                 && !serveurEstPlusRecent;
 
             if (!serveurEstPlusRecent && !retourArriere)

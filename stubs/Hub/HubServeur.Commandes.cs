@@ -15,6 +15,9 @@ public sealed partial class HubServeur
     // Décision d'accord posée côté serveur, par session.
     private readonly ConcurrentDictionary<string, JsonObject> _decisions = new();
 
+    /// <summary>Durée de validité (s) annoncée avec les serveurs ICE, telle que servie.</summary>
+    public JsonNode? IceTtl { get; set; } = 3600;
+
     /// <summary>Met une commande en file pour l'appareil ; rend son id.</summary>
     public string AjouterCommande(string deviceId, string type, JsonNode? parametres = null)
     {
@@ -52,7 +55,7 @@ public sealed partial class HubServeur
 
         app.MapGet("/api/remote/ice-servers", (HttpRequest req) => Authentifier(req) is null
             ? Results.StatusCode(401)
-            : Results.Json(new { iceServers = new[] { new { urls = "stun:127.0.0.1:3478" } }, ttl = 3600 }));
+            : Results.Json(new { iceServers = new[] { new { urls = "stun:127.0.0.1:3478" } }, ttl = IceTtl }));
 
         app.MapGet("/api/agent/remote-sessions/{session}/consent", (HttpRequest req, string session) =>
             Authentifier(req) is null ? Results.StatusCode(401)

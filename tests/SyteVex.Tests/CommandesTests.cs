@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using SyteVex.Hub;
 using SyteVex.Remote;
 
@@ -90,6 +91,10 @@ public class CommandesTests
         Assert.Equal(0, activite.GetProperty("activite").GetProperty("typedCount").GetInt32());
         // Une session déjà close n'existe plus.
         Assert.False((await ExecuterAsync(a, dev, "end_remote_session", new { session_id = "s1" })).GetProperty("success").GetBoolean());
+        // Serveurs ICE servis avec un ttl null : la réponse est gardée, pas rejetée.
+        a.Hub.IceTtl = null;
+        var api = new ApiClient(a.Hote.Services.GetRequiredService<Config>(), a.Hote.Services.GetRequiredService<State>(), NullLogger<ApiClient>.Instance);
+        Assert.NotNull(await api.GetIceServersAsync(default));
     }
 
     [Fact]

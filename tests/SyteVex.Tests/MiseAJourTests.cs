@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SyteVex.Hub;
 
@@ -6,8 +7,17 @@ namespace SyteVex.Tests;
 
 public class MiseAJourTests
 {
-    private static UpdateChecker Verificateur(HubServeur hub)
-        => new(new Config(NullLogger<Config>.Instance, hub.Url), new State(NullLogger<State>.Instance, "m1"), NullLogger<UpdateChecker>.Instance);
+    private static UpdateChecker Verificateur(HubServeur hub, ILogger<UpdateChecker>? log = null)
+        => new(new Config(NullLogger<Config>.Instance, hub.Url), new State(NullLogger<State>.Instance, "m1"), log ?? NullLogger<UpdateChecker>.Instance);
+
+    /// <summary>Garde les messages écrits, pour voir jusqu'où un cycle de mise à jour est allé.</summary>
+    private sealed class Journal : ILogger<UpdateChecker>
+    {
+        public List<string> Messages { get; } = new();
+        public IDisposable? BeginScope<T>(T etat) where T : notnull => null;
+        public bool IsEnabled(LogLevel niveau) => true;
+        public void Log<T>(LogLevel niveau, EventId id, T etat, Exception? ex, Func<T, Exception?, string> format) => Messages.Add(format(etat, ex));
+    }
 
     [Fact]
     public async Task Fichier_new_en_attente_repris_seulement_a_coup_sur()
@@ -49,13 +59,18 @@ public class MiseAJourTests
     public async Task Version_servie_non_plus_recente_ou_sonde_PowerShell_refusee_rien_nest_telecharge()
     {
         await using var hub = await HubServeur.DemarrerAsync("j");
-        var maj = Verificateur(hub);
+        var journal = new Journal();
+        var maj = Verificateur(hub, journal);
         var binaire = "binaire"u8.ToArray();
         hub.Publier("1.0.0", binaire);
         Assert.False(await maj.CheckAndUpdateAsync(default));
         // Plus ancienne sans retour arrière autorisé.
         hub.Publier("0.9.0", binaire);
         Assert.False(await maj.CheckAndUpdateAsync(default));
+        // Retour arrière autorisé vers la même version autrement écrite : ce n'en est pas un.
+        hub.Publier("1.0", binaire, allowDowngrade: true);
+        Assert.False(await maj.CheckAndUpdateAsync(default));
+        Assert.DoesNotContain(journal.Messages, m => m.StartsWith("Retour arrière"));
         // Plus récente : la sonde PowerShell refuse ici, avant tout téléchargement.
         hub.Publier("1.10.0", binaire);
         Assert.False(await maj.CheckAndUpdateAsync(default));
