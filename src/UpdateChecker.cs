@@ -92,9 +92,9 @@ public sealed class UpdateChecker
                 return false;
             }
 
-            // This is an ordinal string comparison, not IsNewer. A served "1.2" with an installed
-            // "1.2.0" counts as different here and the swap is resumed.
-            if (string.Equals(release.Version, _currentVersion, StringComparison.Ordinal))
+            // Compared numerically, as IsNewer does: a served "1.2" with an installed "1.2.0" is the
+            // same version and is not swapped in again.
+            if (!IsNewer(release.Version, _currentVersion) && !IsNewer(_currentVersion, release.Version))
             {
                 _log.LogInformation("Fichier .new identique à la version installée ({Version}) — nettoyé", _currentVersion);
                 TryDelete(newExe);

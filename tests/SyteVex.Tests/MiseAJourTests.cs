@@ -40,11 +40,14 @@ public class MiseAJourTests
             Assert.False(await maj.ResumePendingUpdateIfAnyAsync(default));
             Assert.False(File.Exists(nouveau));
 
-            // Conforme mais identique à la version installée : supprimé.
-            hub.Publier("1.0.0", binaire);
-            File.WriteAllBytes(nouveau, binaire);
-            Assert.False(await maj.ResumePendingUpdateIfAnyAsync(default));
-            Assert.False(File.Exists(nouveau));
+            // Conforme mais identique à la version installée, même écrite autrement : supprimé.
+            foreach (var version in new[] { "1.0.0", "1.0" })
+            {
+                hub.Publier(version, binaire);
+                File.WriteAllBytes(nouveau, binaire);
+                Assert.False(await maj.ResumePendingUpdateIfAnyAsync(default));
+                Assert.False(File.Exists(nouveau));
+            }
 
             // Sans empreinte de référence : conservé pour le cycle normal.
             hub.Publier("2.0.0", binaire, checksum: "");
