@@ -282,8 +282,9 @@ public sealed class PackageDeployer
         // "126.0.6478.127" reste tel quel ; garde les 4 premiers segments numériques.
         var parts = v.Split('.', StringSplitOptions.RemoveEmptyEntries)
             .Select(x => new string(x.TakeWhile(char.IsDigit).ToArray())).Where(x => x.Length > 0).Take(4).ToArray();
-        // Version.TryParse wants at least two segments: "5" becomes "5.0", no digits at all "0.0".
-        return parts.Length == 0 ? "0.0" : parts.Length == 1 ? parts[0] + ".0" : string.Join('.', parts);
+        // Version.TryParse wants at least two segments, so "5" becomes "5.0". No digits at all
+        // ("présent") gives "0", which does not parse: the version then counts as recent enough.
+        return parts.Length == 0 ? "0" : parts.Length == 1 ? parts[0] + ".0" : string.Join('.', parts);
     }
 
     private static string Empreinte(string f)

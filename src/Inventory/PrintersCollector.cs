@@ -776,7 +776,8 @@ public sealed class PrintersCollector
 
     private static List<(IPAddress, IPAddress)> GetLocalSubnets()
     {
-        return ReseauLocal.SousReseauxABalayer();
+        // Two interfaces on the same network give the same subnet twice: it is scanned once.
+        return ReseauLocal.SousReseauxABalayer().Distinct().ToList();
     }
 
     private static IEnumerable<IPAddress> EnumerateSubnet(IPAddress network, IPAddress mask)

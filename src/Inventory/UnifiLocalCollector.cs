@@ -230,7 +230,8 @@ public sealed class UnifiLocalCollector
                     var id = Str(s, "id"); var name = Str(s, "name") ?? Str(s, "internalReference");
                     if (siteId is null) siteId = id;
                     if (!string.IsNullOrEmpty(cfg.Site) && cfg.Site != "default" &&
-                        (cfg.Site == id || string.Equals(cfg.Site, name, StringComparison.OrdinalIgnoreCase))) { siteId = id; siteTrouve = true; break; }
+                        (cfg.Site == id || string.Equals(cfg.Site, name, StringComparison.OrdinalIgnoreCase)
+                         || string.Equals(cfg.Site, Str(s, "internalReference"), StringComparison.OrdinalIgnoreCase))) { siteId = id; siteTrouve = true; break; }
                 }
         }
         if (siteId is null) return new PollResult(false, "Aucun site trouvé sur le contrôleur", new());
