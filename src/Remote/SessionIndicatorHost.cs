@@ -95,9 +95,6 @@ public sealed class SessionIndicatorHost : IAsyncDisposable
 
         _helperPid = UserSessionImpersonator.CreateProcessInUserSession(
             SessionWindows, trayExe, "--indicateur " + _pipeName, _log);
-        if (_helperPid is not null)
-            try { _helper = Process.GetProcessById(_helperPid.Value); _ = _helper.SafeHandle; }
-            catch { /* déjà sorti */ }
         if (_helperPid is null)
         {
             _log.LogInformation("[seance] Indicateur : spawn impossible dans la session {Sid}" +
@@ -106,6 +103,8 @@ public sealed class SessionIndicatorHost : IAsyncDisposable
             await FermerPipeAsync();
             return Issue.PasDUtilisateur;
         }
+        try { _helper = Process.GetProcessById(_helperPid.Value); _ = _helper.SafeHandle; }
+        catch { /* déjà sorti */ }
 
         try
         {
