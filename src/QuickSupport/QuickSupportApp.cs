@@ -247,7 +247,7 @@ public sealed class QuickSupportApp
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError(_log, ex, "[quicksupport] orchestration");
+            _log.LogError(ex, "[quicksupport] orchestration");
         }
     }
 
@@ -271,7 +271,7 @@ public sealed class QuickSupportApp
             try { _wake.Release(); } catch (SemaphoreFullException) { }
         };
         try { _realtime.Start(); }
-        catch (Exception rx) { Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, rx, "[quicksupport] realtime start"); }
+        catch (Exception rx) { _log.LogWarning(rx, "[quicksupport] realtime start"); }
     }
 
     /// <summary>
@@ -346,7 +346,7 @@ public sealed class QuickSupportApp
             catch (OperationCanceledException) { break; }
             catch (Exception ex)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, ex, "[quicksupport] boucle");
+                _log.LogWarning(ex, "[quicksupport] boucle");
             }
 
             // The 2 s timeout is the normal poll period; a realtime wake releases the semaphore
@@ -436,10 +436,10 @@ public sealed class QuickSupportApp
                     success = false,
                     exit_code = (int?)null,
                     output = (string?)null,
-                    error = (string?)"Commande non autorisée en mode assistance",
+                    error = "Commande non autorisée en mode assistance",
                     started_at = DateTime.UtcNow.ToString("o")
                 }, ct);
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, "[quicksupport] commande refusée (hors liste blanche) : {Type}", type);
+                _log.LogWarning("[quicksupport] commande refusée (hors liste blanche) : {Type}", type);
                 continue;
             }
             // Message de chat : affiché dans le panneau du client. Accusé de
@@ -455,8 +455,8 @@ public sealed class QuickSupportApp
                 await _api.CommandResultAsync(id, new
                 {
                     success = true,
-                    exit_code = (int?)0,
-                    output = (string?)"affiché",
+                    exit_code = 0,
+                    output = "affiché",
                     error = (string?)null,
                     started_at = DateTime.UtcNow.ToString("o")
                 }, ct);
@@ -496,7 +496,7 @@ public sealed class QuickSupportApp
             catch (OperationCanceledException) { }
             catch (Exception cx)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, cx, "[quicksupport] chat non transmis");
+                _log.LogWarning(cx, "[quicksupport] chat non transmis");
                 _fenetre!.AjouterMessage("Pelnetra", "Message non transmis — vérifiez la connexion.");
             }
         });
@@ -515,7 +515,7 @@ public sealed class QuickSupportApp
             {
                 // Only the HTTP status is logged. The caller sees null for both a refusal and an
                 // exception.
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, "[quicksupport] enroll {Code} refusé", (int)r.StatusCode);
+                _log.LogWarning("[quicksupport] enroll {Code} refusé", (int)r.StatusCode);
                 return null;
             }
             // The server's JSON must use the snake_case property names of QsEnrollResponse.
@@ -524,7 +524,7 @@ public sealed class QuickSupportApp
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_log, ex, "[quicksupport] enroll exception");
+            _log.LogWarning(ex, "[quicksupport] enroll exception");
             return null;
         }
     }
