@@ -87,7 +87,7 @@ public sealed class ApiClient : IDisposable
         }
     }
 
-    public async Task<JsonElement?> HeartbeatAsync2(object payload, CancellationToken ct)
+    public async Task<JsonElement?> HeartbeatWithReplyAsync(object payload, CancellationToken ct)
     {
         // Returns null before any network call when the agent is not enrolled, the same as a
         // failure.

@@ -179,7 +179,7 @@ public sealed class Worker : BackgroundService
         };
         if (lot is not null) payload["logs"] = lot;
 
-        var reponse = await _api.HeartbeatAsync2(payload, ct);
+        var reponse = await _api.HeartbeatWithReplyAsync(payload, ct);
         if (reponse is null)
         {
             if (lot is not null) _journal.Rendre(lot);
