@@ -229,8 +229,8 @@ public sealed class UpdateChecker
         using var doc = System.Text.Json.JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
         var root = doc.RootElement;
         var version = root.TryGetProperty("version", out var v) ? v.GetString() : null;
-        var url2    = root.TryGetProperty("download_url", out var u) ? u.GetString() : null;
-        if (string.IsNullOrEmpty(version) || string.IsNullOrEmpty(url2))
+        var downloadUrl = root.TryGetProperty("download_url", out var u) ? u.GetString() : null;
+        if (string.IsNullOrEmpty(version) || string.IsNullOrEmpty(downloadUrl))
         {
             _log.LogWarning("Réponse de version invalide");
             return null;
@@ -240,9 +240,9 @@ public sealed class UpdateChecker
         // a failed check. An absent property means false.
         var must  = root.TryGetProperty("mandatory", out var mst) && mst.GetBoolean();
         var allow = root.TryGetProperty("allow_downgrade", out var ad) && ad.GetBoolean();
-        // version and url2 were checked non-empty just above. sha stays nullable and each caller
+        // version and downloadUrl were checked non-empty just above. sha stays nullable and each caller
         // rejects it separately.
-        return new ReleaseInfo(version!, url2!, sha, must, allow);
+        return new ReleaseInfo(version!, downloadUrl!, sha, must, allow);
     }
 
     private static async Task<string> ComputeSha256Async(string path, CancellationToken ct)
