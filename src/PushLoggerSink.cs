@@ -108,7 +108,7 @@ public sealed class PushLoggerSink : IDisposable
             {
                 // The result is ignored. A signal and the FlushInterval timeout both lead to a
                 // flush.
-                var first = await _signal.WaitAsync(FlushInterval, ct);
+                await _signal.WaitAsync(FlushInterval, ct);
                 // Fusionne les signaux deja en attente.
                 while (await _signal.WaitAsync(0, ct)) { }
 
