@@ -288,7 +288,7 @@ public sealed class ApiClient : IDisposable
                     // 1e12).
                     int? gardeSec = racine.TryGetProperty("garde_sec", out var gs) && gs.ValueKind == JsonValueKind.Number && gs.TryGetInt32(out var gsInt)
                         ? gsInt
-                        : (int?)null;
+                        : null;
                     return new FinUtilisateurRendu(fermees, dejaCloses, gardeJusquA, gardeSec);
                 }
             }
