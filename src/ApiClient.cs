@@ -87,7 +87,7 @@ public sealed class ApiClient : IDisposable
         }
     }
 
-    public async Task<JsonElement?> HeartbeatAsync2(object payload, CancellationToken ct)
+    public async Task<JsonElement?> HeartbeatWithReplyAsync(object payload, CancellationToken ct)
     {
         // Returns null before any network call when the agent is not enrolled, the same as a
         // failure.
@@ -288,7 +288,7 @@ public sealed class ApiClient : IDisposable
                     // 1e12).
                     int? gardeSec = racine.TryGetProperty("garde_sec", out var gs) && gs.ValueKind == JsonValueKind.Number && gs.TryGetInt32(out var gsInt)
                         ? gsInt
-                        : (int?)null;
+                        : null;
                     return new FinUtilisateurRendu(fermees, dejaCloses, gardeJusquA, gardeSec);
                 }
             }
