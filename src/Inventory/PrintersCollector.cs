@@ -331,10 +331,10 @@ public sealed class PrintersCollector
         foreach ((string cle, Variable val) in rows)
         {
             // cle est relative au prefixe (p.ex. "6.1.1", "9.1.2") : colonne puis index
-            var dernierPoint = cle.IndexOf('.');
-            if (dernierPoint <= 0) continue;
-            if (!int.TryParse(cle[..dernierPoint], out var colonne)) continue;
-            string index = cle[(dernierPoint + 1)..];
+            var premierPoint = cle.IndexOf('.');
+            if (premierPoint <= 0) continue;
+            if (!int.TryParse(cle[..premierPoint], out var colonne)) continue;
+            string index = cle[(premierPoint + 1)..];
             if (!lignes.TryGetValue(index, out var colonnes))
             {
                 colonnes = new Dictionary<int, Variable>();
@@ -428,10 +428,10 @@ public sealed class PrintersCollector
         // dot and the row index after it.
         foreach ((string cle, Variable val) in rows)
         {
-            var dernierPoint = cle.IndexOf('.');
-            if (dernierPoint <= 0) continue;
-            if (!int.TryParse(cle[..dernierPoint], out var colonne)) continue;
-            string index = cle[(dernierPoint + 1)..];
+            var premierPoint = cle.IndexOf('.');
+            if (premierPoint <= 0) continue;
+            if (!int.TryParse(cle[..premierPoint], out var colonne)) continue;
+            string index = cle[(premierPoint + 1)..];
             if (!lignes.TryGetValue(index, out var colonnes))
             {
                 colonnes = new Dictionary<int, Variable>();
