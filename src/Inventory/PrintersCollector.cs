@@ -166,26 +166,26 @@ public sealed class PrintersCollector
 
         // Xerox VersaLink / AltaLink : compteurs couleur et mono dédiés.
         var xeroxPagesColorRaw = await SnmpGetAsync(ip, OID_XEROX_PAGES_COLOR, ct);
-        var xeroxPagesMono = await SnmpGetAsync(ip, OID_XEROX_PAGES_MONO, ct);
-        long? xeroxPagesColor = null;
-        long? xeroxPagesMonoParsed = null;
-        if (long.TryParse(xeroxPagesColorRaw, out var xpc)) xeroxPagesColor = xpc;
-        if (long.TryParse(xeroxPagesMono, out var xpm)) xeroxPagesMonoParsed = xpm;
+        var xeroxPagesMonoRaw = await SnmpGetAsync(ip, OID_XEROX_PAGES_MONO, ct);
+        long? pagesColor = null;
+        long? pagesMono = null;
+        if (long.TryParse(xeroxPagesColorRaw, out var xpc)) pagesColor = xpc;
+        if (long.TryParse(xeroxPagesMonoRaw, out var xpm)) pagesMono = xpm;
 
         // Sinon : compteurs par marqueur du Printer-MIB.
-        if (!xeroxPagesColor.HasValue && !xeroxPagesMonoParsed.HasValue)
+        if (!pagesColor.HasValue && !pagesMono.HasValue)
         {
             var marqueurs = await LireCompteursMarqueursAsync(ip, ct);
-            xeroxPagesColor = marqueurs.color;
-            xeroxPagesMonoParsed = marqueurs.mono;
+            pagesColor = marqueurs.color;
+            pagesMono = marqueurs.mono;
         }
 
-        if (!xeroxPagesColor.HasValue && !xeroxPagesMonoParsed.HasValue)
+        if (!pagesColor.HasValue && !pagesMono.HasValue)
         {
             // Ricoh / OEM : compteurs en OID tierce nommes.
             var ricoh = await LireCompteursRicohAsync(ip, ct);
-            xeroxPagesColor = ricoh.color;
-            xeroxPagesMonoParsed = ricoh.mono;
+            pagesColor = ricoh.color;
+            pagesMono = ricoh.mono;
         }
 
         // Erreurs : hrPrinterDetectedErrorState (OctetString de N bytes, chacun a 8 bits MSB-first
@@ -268,8 +268,8 @@ public sealed class PrintersCollector
             TonerMagenta = toners.TryGetValue("magenta", out var tonerMagenta) ? tonerMagenta : null,
             TonerYellow = toners.TryGetValue("yellow", out var tonerJaune) ? tonerJaune : null,
             PagesTotal = pagesTotal,
-            PagesColor = xeroxPagesColor,
-            PagesMono = xeroxPagesMonoParsed,
+            PagesColor = pagesColor,
+            PagesMono = pagesMono,
             ErrorState = errorState,
             PaperTrays = suppliesAndTrays.trays,
             Supplies = supplies,
