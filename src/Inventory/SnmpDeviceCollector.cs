@@ -173,9 +173,9 @@ public sealed class SnmpDeviceCollector
         var endpoint = new IPEndPoint(ip, 161);
 
         // Une configuration mal formée ne doit pas faire sauter l'appel.
-        var ovals = ValiderConfig(cible, v3);
-        if (ovals is not null)
-            return SnmpAppareil.Echec(cible.Ip, "config", ovals, version);
+        var motifRejet = ValiderConfig(cible, v3);
+        if (motifRejet is not null)
+            return SnmpAppareil.Echec(cible.Ip, "config", motifRejet, version);
 
         var app = new SnmpAppareil { ip = cible.Ip, version_snmp = version };
 
