@@ -52,11 +52,11 @@ public sealed class SoftwareCollector
                     if (name.StartsWith("Update for ", StringComparison.OrdinalIgnoreCase)) continue;
 
                     // Clé d'unicité : nom + version
-                    var key2 = name + "|" + (app.GetValue("DisplayVersion")?.ToString() ?? "");
+                    var cleUnicite = name + "|" + (app.GetValue("DisplayVersion")?.ToString() ?? "");
                     // Duplicates are checked on the untrimmed name plus version, ignoring case;
                     // the same product in both the 64-bit and 32-bit views is kept once, from
                     // whichever branch comes first.
-                    if (!seen.Add(key2)) continue;
+                    if (!seen.Add(cleUnicite)) continue;
 
                     output.Add(new SoftwareEntry
                     {
