@@ -261,7 +261,7 @@ public sealed class NomsVoisins
         if (((r[o] << 8) | r[o + 1]) != 0x0021) return null;
         o += 10; // type + classe + ttl + longueur
         int nb = r[o++];
-        string? resserve = null;
+        string? reserve = null;
         // Each entry is 18 bytes: a 15-character name, a suffix byte and 2 flag bytes. A truncated
         // packet ends the loop instead of reading past its end.
         for (int i = 0; i < nb && o + 18 <= r.Length; i++, o += 18)
@@ -273,9 +273,9 @@ public sealed class NomsVoisins
             if (groupe || nom.Length == 0) continue;
             if (r[o + 15] == 0x00) return nom; // poste de travail : le nom recherché
             // 0x20 : serveur de partage — repli si aucun nom 0x00 n'existe.
-            if (r[o + 15] == 0x20 && resserve == null) resserve = nom;
+            if (r[o + 15] == 0x20 && reserve == null) reserve = nom;
         }
-        return resserve;
+        return reserve;
     }
 
     /// <summary>Requête de résolution inverse mDNS (UDP 5353) pour l'adresse IPv4.</summary>
@@ -309,10 +309,10 @@ public sealed class NomsVoisins
         int questions = (r[4] << 8) | r[5];
         // Answers, authority and additional records are scanned as one run, because some
         // responders put the PTR only in the additional records.
-        int rrsSaines = ((r[6] << 8) | r[7]) + ((r[8] << 8) | r[9]) + ((r[10] << 8) | r[11]);
+        int nbRrs = ((r[6] << 8) | r[7]) + ((r[8] << 8) | r[9]) + ((r[10] << 8) | r[11]);
         int o = 12;
         for (int i = 0; i < questions; i++) { o = SauterNom(r, o); if (o < 0) return null; o += 4; }
-        for (int i = 0; i < rrsSaines; i++)
+        for (int i = 0; i < nbRrs; i++)
         {
             o = SauterNom(r, o);
             if (o < 0 || o + 10 > r.Length) return null;
