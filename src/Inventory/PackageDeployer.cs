@@ -316,8 +316,8 @@ public sealed class PackageDeployer
             // After 20 minutes the whole process tree is killed and -2 is returned, a code the
             // caller reports as a failure.
             if (!p.WaitForExit(20 * 60 * 1000)) { try { p.Kill(entireProcessTree: true); } catch { } return (-2, "Installation interrompue après 20 minutes."); }
-            var sb = lectureSortie.Result + lectureErreur.Result;
-            return (p.ExitCode, string.IsNullOrWhiteSpace(sb) ? null : sb);
+            var sortie = lectureSortie.Result + lectureErreur.Result;
+            return (p.ExitCode, string.IsNullOrWhiteSpace(sortie) ? null : sortie);
         }
         catch (Exception ex) { return (-1, ex.Message); }
     }
