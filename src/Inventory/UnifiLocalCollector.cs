@@ -49,8 +49,7 @@ public sealed class UnifiLocalCollector
         var handler = new HttpClientHandler { UseCookies = cookies };
         if (cookies) handler.CookieContainer = new System.Net.CookieContainer();
         if (!verifyTls) handler.ServerCertificateCustomValidationCallback = (_, _, _, _) => true;
-        var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) };
-        return http;
+        return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) };
     }
 
     public async Task<PollResult> PollAsync(UnifiConfig cfg, CancellationToken ct)
