@@ -4,8 +4,8 @@ using Microsoft.Extensions.Logging;
 namespace SyteVex.Inventory;
 
 /// <summary>
-/// <c>agent.sessions</c> — liste des sessions Windows et utilisateur principal
-/// (DISM-02, REGISTRY-01). On interroge l’API RDS/Term Services
+/// <c>agent.sessions</c> — liste des sessions Windows et utilisateur principal.
+/// On interroge l’API RDS/Term Services
 /// (<c>wtsapi32</c>), organisation server-agnostique : pas de
 /// <c>quser</c>/<c>qwinsta</c> en clair dans le code.
 /// </summary>
@@ -70,7 +70,7 @@ public sealed class SessionsCollector
         var snap = new SessionsSnapshot();
         try
         {
-            // Domaine de la machine (CDC 5.10) — identique pour toutes les sessions.
+            // Domaine de la machine — identique pour toutes les sessions.
             var machine = Environment.MachineName;
             (snap.domain_joined, snap.computer_domain) = LireDomaineMachine(machine);
 
@@ -108,7 +108,7 @@ public sealed class SessionsCollector
         return Task.FromResult(snap);
     }
 
-    /// <summary>Domaine de la machine via WMI (CDC 5.10) — local si le nom égale la machine.</summary>
+    /// <summary>Domaine de la machine via WMI — local si le nom égale la machine.</summary>
     private static (bool? joined, string? domain) LireDomaineMachine(string machine)
     {
         try
@@ -257,7 +257,7 @@ public sealed class SessionsCollector
         return id == uint.MaxValue ? null : id;
     }
 
-    /// <summary>Âge et expiration du mot de passe via Win32_NetworkLoginProfile (REGISTRY-01).</summary>
+    /// <summary>Âge et expiration du mot de passe via Win32_NetworkLoginProfile.</summary>
     private static (int? ageDays, bool? expires) LireAgeMotDePasse(string username)
     {
         try
