@@ -40,7 +40,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
     public long H264Echecs;
 
     /// <summary>Échecs de résolution mDNS cumulés ; à partir de 2, la résolution est abandonnée.</summary>
-    private int _mdnsEchecs; // f2eab1
+    private int _mdnsEchecs;
 
     public event Action<RTCIceCandidate>? IceCandidateReady;
     public event Action<RTCIceConnectionState>? IceStateChanged;
@@ -50,7 +50,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
     /// <summary>État courant de la PeerConnection.</summary>
     public RTCPeerConnectionState ConnectionState => _pc.connectionState;
 
-    private static int Compter(string sdp, string motif) // f2eab1
+    private static int Compter(string sdp, string motif)
     {
         int n = 0, idx = 0;
         while ((idx = sdp.IndexOf(motif, idx, StringComparison.Ordinal)) >= 0)
@@ -96,7 +96,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
         // GetRtpChannel below need _pc to exist.
         _pc = new RTCPeerConnection(config, 0, null, false);
 
-        // f2eab1 — le canal ICE sert à (a) appliquer la résolution mDNS à chaque paire
+        // Le canal ICE sert à (a) appliquer la résolution mDNS à chaque paire
         // de la check-list, et (b) lire le NominatedEntry après connexion.
         {
             var canal = _pc.GetRtpChannel();
@@ -140,14 +140,14 @@ public sealed class WebRtcPeer : IAsyncDisposable
             if (_disposed) return;
             _log.LogInformation("[remote] PeerConnection state : {State}", state);
 
-            // f2eab1 — trace la paire effectivement nominée : c'est elle qui dit si l'on
+            // Trace la paire effectivement nominée : c'est elle qui dit si l'on
             // est en direct ou en relais.
             if (state == RTCPeerConnectionState.connected)
             {
                 JournaliserPaireNominee();
             }
 
-            // f2eab1 — sans DataChannel ouvert, aucune image ne sort. En silence,
+            // Sans DataChannel ouvert, aucune image ne sort. En silence,
             // c'est exactement ce qui donnait « connecté mais noir ».
             if (state == RTCPeerConnectionState.connected && !_disposed)
             {
@@ -189,7 +189,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
                 dc.maxRetransmits,
                 dc.readyState);
 
-            // f2eab1 — les frappes arrivent sur un canal dédié, qui ne
+            // Les frappes arrivent sur un canal dédié, qui ne
             // partage plus le tampon d'envoi des images. Le canal « control » reste
             // le seul canal d'IMAGES.
             if (string.Equals(dc.label, "input", StringComparison.Ordinal))
@@ -207,7 +207,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
 
             _dataChannel = dc;
 
-            // f2eab1 — l'ouverture peut être vue par l'événement, par le contrôle immédiat
+            // L'ouverture peut être vue par l'événement, par le contrôle immédiat
             // ou par le polling : elle n'est signalée qu'une seule fois.
             int openFired = 0;
             void FireOpen(string source)
@@ -239,7 +239,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
                 return;
             }
 
-            // f2eab1 — si la poignée de main SCTP s'achève sans que onopen ne se
+            // Si la poignée de main SCTP s'achève sans que onopen ne se
             // déclenche, on rattrape le coup par polling pendant 15 s.
             _ = Task.Run(async () =>
             {
@@ -327,14 +327,14 @@ public sealed class WebRtcPeer : IAsyncDisposable
     }
 
     // ============================================================
-    // Phase 3.B.2+ : video track H.264 + screen capture pipeline
+    // Video track H.264 + screen capture pipeline
     // ============================================================
 
     /// <summary>True si <see cref="EnableVideoTrack"/> a été appelé avec succès.</summary>
     public bool HasVideoTrack => _videoTrack != null;
 
     /// <summary>
-    /// Candidats locaux collectés pendant le gathering (Phase 1-4 trace).
+    /// Candidats locaux collectés pendant le gathering.
     /// </summary>
     public IReadOnlyList<RTCIceCandidate> CandidatsLocaux
     {
@@ -349,7 +349,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
         }
     }
 
-    // f2eab1 — résolution mDNS.
+    // Résolution mDNS.
     // Les navigateurs masquent leurs candidats hôte derrière des noms *.local ; on
     // fournit ici à SIPSorcery la résolution de ces noms — on câble l'hôte,
     // on ne reconstruit pas le protocole ICE.
@@ -361,7 +361,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
     };
 
     private Task<IPAddress[]> ResoudreMdns(string nom)
-    { // f2eab1
+    {
         // Two failed lookups switch resolution off for the rest of the session, so every later
         // name returns an empty list at once and no further two-second waits pile up.
         if (Volatile.Read(ref _mdnsEchecs) >= 2)
@@ -460,7 +460,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
                 }
             }
             Interlocked.Increment(ref _mdnsEchecs);
-            _log.LogWarning(// f2eab1
+            _log.LogWarning(
                 "[remote] mDNS NON résolu — aucune réponse multicast en {Ms} ms pour {Nom}. "
                 + "Direct host probablement manqué → repli relais. "
                 + "Vérifier le filtrage sortant UDP 5353.",
@@ -477,7 +477,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
 
     /// <summary>Paire ICE réellement retenue, ex. "srflx/relay" — distingue direct et relais.</summary>
     public string? DecrireePaireNominee()
-    { // f2eab1
+    {
         try
         {
             var paire = _canalIce?.NominatedEntry;
@@ -491,7 +491,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
     }
 
     private void JournaliserPaireNominee()
-    { // f2eab1 — distingue direct ET relais
+    { // distingue direct ET relais
         try
         {
             var paire = _canalIce?.NominatedEntry;
