@@ -476,7 +476,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
     }
 
     /// <summary>Paire ICE réellement retenue, ex. "srflx/relay" — distingue direct et relais.</summary>
-    public string? DecrireePaireNominee()
+    public string? DecrirePaireNominee()
     {
         try
         {
