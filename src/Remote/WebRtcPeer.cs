@@ -222,8 +222,7 @@ public sealed class WebRtcPeer : IAsyncDisposable
             {
                 if (proto == DataChannelPayloadProtocols.WebRTC_String && data is { Length: > 0 })
                 {
-                    var raw = System.Text.Encoding.UTF8.GetString(data);
-                    TextMessageReceived?.Invoke(raw);
+                    TextMessageReceived?.Invoke(System.Text.Encoding.UTF8.GetString(data));
                 }
             };
             dc.onclose += () => _log.LogInformation("[remote] DataChannel fermé");
