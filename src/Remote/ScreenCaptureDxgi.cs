@@ -116,7 +116,7 @@ internal sealed class ScreenCaptureDxgi : IDisposable
             }
             // The output placed at desktop origin (0,0) is tried first. Among the other outputs,
             // no particular order is set.
-            attached.Sort((a, b) => acp(a.d).CompareTo(acp(b.d)));
+            attached.Sort((a, b) => OrdreOutput(a.d).CompareTo(OrdreOutput(b.d)));
             Exception? derniere = null;
             foreach (var (ad, an, o, d) in attached)
             {
@@ -486,6 +486,6 @@ internal sealed class ScreenCaptureDxgi : IDisposable
     /// Ordre de choix des outputs attachés : celui placé à l’origine (0,0) du bureau
     /// étendu en tête, les autres ensuite.
     /// </summary>
-    internal static int acp(OutputDescription d) =>
+    internal static int OrdreOutput(OutputDescription d) =>
         d.DesktopCoordinates.Left == 0 && d.DesktopCoordinates.Top == 0 ? 0 : 1;
 }
