@@ -175,7 +175,7 @@ public sealed class IndicateurSeances : BackgroundService
                 {
                     var hote = _hotes[sid];
                     // Séances de cette session encore vivantes ailleurs : la capture a changé.
-                    int ferme = _idsParSession.TryGetValue(sid, out var ids)
+                    int deplacees = _idsParSession.TryGetValue(sid, out var ids)
                         ? ids.Count(liveIds.Contains) : 0;
 
                     _hotes.Remove(sid);
@@ -184,10 +184,10 @@ public sealed class IndicateurSeances : BackgroundService
 
                     // Indicateur perdu ou capture déplacée : ce n'est pas une fin d'intervention,
                     // l'indicateur est seulement refermé, sans avis de fin.
-                    if (parSession.ContainsKey(sid) || ferme > 0)
+                    if (parSession.ContainsKey(sid) || deplacees > 0)
                     {
-                        if (ferme > 0 && !parSession.ContainsKey(sid))
-                            _log.LogInformation("[seance] La session Windows capturée a changé : {N} séance(s) ont quitté la session {Sid} — indicateur fermé SANS avis de fin, la diffusion continue", ferme, sid);
+                        if (deplacees > 0 && !parSession.ContainsKey(sid))
+                            _log.LogInformation("[seance] La session Windows capturée a changé : {N} séance(s) ont quitté la session {Sid} — indicateur fermé SANS avis de fin, la diffusion continue", deplacees, sid);
                         else
                             _log.LogInformation("[seance] Indicateur de la session {Sid} perdu (tube fermé) — nouvelle tentative", sid);
                         await hote.DisposeAsync();
